@@ -1,0 +1,12 @@
+/*
+ * Holds one base64-encoded certificate as a compile-time constant that the tests can read.
+ */
+using System.Runtime.CompilerServices;
+internal static class ReleaseCertificate
+{
+    /// <summary>
+    /// Being const, the string is copied into each assembly that reads it when that assembly
+    /// compiles, so changing it requires rebuilding those callers.
+    /// </summary>
+    internal const string Base64 = "MIIDBDCCAeygAwIBAgIQL1sjKtjUA6BOPoISptHINzANBgkqhkiG9w0BAQsFADAaMRgwFgYDVQQDDA9XaW5DYXJkIFJlbGVhc2UwHhcNMjYxMTAzMTYyMTA5WhcNMjcxMTAzMTY0MTA5WjAaMRgwFgYDVQQDDA9XaW5DYXJkIFJlbGVhc2UwggEiMA0GCSqGSIb3DQEBAQUAA4IBDwAwggEKAoIBAQCzY+dzMNsoNo23E6/F0aN6LlvA86E7yetD3PbYpoNFLK1eidDsCgHVrIjfr/L2WS7Jqzk1lxXk63/xL5ilk6FxUXYZrlomoqbiZ5F3u0oeZh9zaQlEne7EDBD6HNxAApZNAqqcbXMJObCOO36niVbQol8nlPO0qaAgee5EHvxFgmSgaBFyKWeuUGVGvtQeqf9WSP7L3MAlBoxcZJx0qMKGGc7VXBd6okIaQ4TZ5uMq4TiSVA87XFqReVFAgk0dFWgY72PeFvfKUXYZCmwEXtCxB8waIFTSfFSLZAf+8VOrO3gWMrZIKT8NjKZ3N5tYuSLglF3X5mdyPhiFN7SJGvoFAgMBAAGjRjBEMA4GA1UdDwEB/wQEAwIHgDATBgNVHSUEDDAKBggrBgEFBQcDAzAdBgNVHQ4EFgQU6AqUsoBK1zlUUxvb3La42wQ5szIwDQYJKoZIhvcNAQELBQADggEBAKwql/uBP2EPPnsoCvIFi2bGw6IGDfDmME97KkVhh3idbmo3sj0a3MV5edEtd3pMrVn6NfoncnAhekfFMSWJw8TEaLTtE6pbmE+oB/c8tWJSMpWMWyhohmH1TYa9D0PGEld0g8umZim49WhuKNkqRJOj1bxJ02UQxyN/1hhctrRLE8J+vUDlmHXUpye4WQBnx79NIcrV75N2PORfedyWhdJ2nrWTh8bqSrRe/NNfGtUjbesciltoTnvseMHH6KEtiYYcpAXRjgImbW28epQd8URE0sxNfk717CyEV9fC1DcAvzN1S/tNt5n0WiOuE3dPj8FcurPQYjLHsq9yNl3NFns=";
+}

@@ -1,0 +1,6 @@
+/*
+ * Holds an API key string together with its expiration text.
+ */
+namespace DorreRio.App.Services;
+
+public sealed record AlphaApiKey(string ApiKey, string Expiration);
