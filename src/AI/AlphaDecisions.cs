@@ -73,9 +73,9 @@ public static class AlphaDecisions
             // Full deck minus own initial ranks leaves the opponents' combined cards.
             var others = new Dictionary<int, int>(AlphaSupport.FullDeck);
             AlphaSupport.Subtract(others, initial.Ranks);
-            var otherHand = AlphaSupport.Encode(others);
+            var othersHand = AlphaSupport.Encode(others);
             return new AlphaDecision(null, endpoint, Fields(0, hand, 20, 17, 17,
-                AlphaSupport.LandlordCards(snapshot.LandlordCards, [], 0, hand, otherHand), "", otherHand, 0));
+                AlphaSupport.LandlordCards(snapshot.LandlordCards, [], 0, hand, othersHand), "", othersHand, 0));
         }
 
         var actions = AlphaSupport.Merge(me.Plays, lower, upper);

@@ -5,7 +5,6 @@
  */
 using System.Linq;
 using System.Text.RegularExpressions;
-using DorreRio.App.ViewModels;
 
 namespace DorreRio.App.Models;
 

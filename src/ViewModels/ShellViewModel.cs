@@ -287,12 +287,13 @@ public sealed class ShellViewModel : ObservableObject, IDisposable
         Raise(nameof(IsRefreshing));
         try
         {
+            var failed = false;
             while (true)
             {
                 // Cleared at the start of each pass, so only requests that arrive during this pass
                 // cause another pass.
                 nextAccountRefresh = null;
-                var failed = false;
+                failed = false;
                 try
                 {
                     var warning = await accounts.RefreshAsync(lifetime.Token);
