@@ -370,7 +370,7 @@ public partial class MainWindow : Window
     protected override void OnClosing(CancelEventArgs e)
     {
         // 保存失败时取消关闭；系统关机时不阻止退出。
-        if (Shell.IsReady && !Shell.Save(stop: false) && !IsSystemShutdown) e.Cancel = true;
+        if (Shell.IsReady && !Shell.Save() && !IsSystemShutdown) e.Cancel = true;
         base.OnClosing(e);
     }
 

@@ -26,9 +26,9 @@ public sealed class SettingsViewModel : ObservableObject
             // Only null is rejected here, while BarSize also requires a value from its list.
             if (value == null) return;
             Settings.BarAppearance = value;
-            // Unlike the other setters, which call Save with its default, this one passes persist:
-            // true.
-            shell.Save(persist: true);
+            // Unlike the other setters, which call Save with its default, this one passes
+            // readDisplayTheme: true, so 跟随系统 takes the current Windows theme.
+            shell.Save(readDisplayTheme: true);
             Raise(nameof(BarAppearance));
         }
     }
@@ -70,7 +70,7 @@ public sealed class SettingsViewModel : ObservableObject
     public SettingsViewModel(ShellViewModel shell)
     {
         this.shell = shell;
-        ChooseAppearanceCommand = new RelayCommand(_ => shell.Choose("记牌条外观模式", Appearances, BarAppearance, value => BarAppearance = value, persist: true));
-        ChooseSizeCommand = new RelayCommand(_ => shell.Choose("记牌条大小", BarSizes, BarSize, value => BarSize = value, persist: true));
+        ChooseAppearanceCommand = new RelayCommand(_ => shell.Choose("记牌条外观模式", Appearances, BarAppearance, value => BarAppearance = value));
+        ChooseSizeCommand = new RelayCommand(_ => shell.Choose("记牌条大小", BarSizes, BarSize, value => BarSize = value));
     }
 }
