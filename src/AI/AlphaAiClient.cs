@@ -31,7 +31,7 @@ public sealed class AlphaAiClient : IAlphaAiClient, IDisposable
         _key = key;
         _ownsHttp = http is null;
         _http = http ?? new HttpClient(new SocketsHttpHandler { AllowAutoRedirect = false, ConnectTimeout = TimeSpan.FromSeconds(2) });
-        _http.BaseAddress ??= new Uri(DefaultBaseUrl);
+        _http.BaseAddress ??= Services.ServerAddress.Resolve(DefaultBaseUrl);
         _http.Timeout = Timeout.InfiniteTimeSpan;
         _delay = delay ?? ((delay, token) => Task.Delay(delay, token));
     }

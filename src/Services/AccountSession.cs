@@ -73,6 +73,8 @@ public sealed class AccountStore
     }
 }
 
+public sealed record AccountOpenResult(bool FromCache, string? Warning);
+
 public sealed class AccountSession : IDisposable
 {
     private AccountStore store;
@@ -217,7 +219,7 @@ public sealed class AccountSession : IDisposable
         if (statistics is not null && Current is not null) _ = statistics.RecordInstallAsync(Current);
     }
 
-    public Task<AlphaApiKey> GetAlphaKeyAsync(string deviceId, CancellationToken cancellationToken) =>
+    public Task<AlphaApiKey?> GetAlphaKeyAsync(string deviceId, CancellationToken cancellationToken) =>
         api.GetAlphaKeyAsync(deviceId, cancellationToken);
 
     /// <summary>
@@ -225,14 +227,14 @@ public sealed class AccountSession : IDisposable
     /// The token delegate returns an empty string if the account or device changes before or after
     /// the request, so a token is never handed out for a different session.
     /// </summary>
-    internal AccountMembership? NativeMembershipContext()
+    internal Recognition.NativeMembershipContext? NativeMembershipContext()
     {
         var account = Current;
         var device = Identity;
         if (account is null || !account.IsValid || string.IsNullOrWhiteSpace(account.IdCode)
             || device is null || !device.IsValid)
             return null;
-        return new AccountMembership(account.Id, account.IdCode, device.DeviceId,
+        return new Recognition.NativeMembershipContext(account.Id, account.IdCode, device.DeviceId,
             async token =>
             {
                 if (!Same()) return "";

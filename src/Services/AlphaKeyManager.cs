@@ -12,14 +12,14 @@ namespace DorreRio.App.Services;
 public sealed class AlphaKeyManager : IDisposable
 {
     private readonly string path;
-    private readonly Func<string, CancellationToken, Task<AlphaApiKey>> fetch;
+    private readonly Func<string, CancellationToken, Task<AlphaApiKey?>> fetch;
     private readonly CancellationTokenSource lifetime = new();
     private readonly object gate = new();
     private Task? pending;
     private Cache? cache;
     private bool disposed;
 
-    public AlphaKeyManager(string root, Func<string, CancellationToken, Task<AlphaApiKey>> fetch)
+    public AlphaKeyManager(string root, Func<string, CancellationToken, Task<AlphaApiKey?>> fetch)
     {
         path = Path.Combine(root, "alpha-key.json");
         this.fetch = fetch;
@@ -75,7 +75,7 @@ public sealed class AlphaKeyManager : IDisposable
         try
         {
             var value = await fetch(deviceId, cancellationToken).ConfigureAwait(false);
-            if (cancellationToken.IsCancellationRequested || string.IsNullOrEmpty(value.ApiKey)) return;
+            if (cancellationToken.IsCancellationRequested || string.IsNullOrEmpty(value?.ApiKey)) return;
             lock (gate)
             {
                 if (disposed) return;
@@ -115,4 +115,15 @@ public sealed class AlphaKeyManager : IDisposable
     }
 
     private sealed record Cache(string DeviceId, string ApiKey, string Expiration);
+}
+
+public static class AlphaKeyUpdate
+{
+    /// <summary>
+    /// The fetched key replaces the cached one, unless the cached key stays valid longer.
+    /// </summary>
+    public static (string Key, string Expiry) Merge(string? oldKey, string? oldExpiry, string newKey, string newExpiry) =>
+        !string.IsNullOrEmpty(oldKey) && MembershipDisplay.ParseExpiry(oldExpiry) is { } cached
+            && (MembershipDisplay.ParseExpiry(newExpiry) is not { } fetched || cached > fetched)
+            ? (oldKey, oldExpiry!) : (newKey, newExpiry);
 }

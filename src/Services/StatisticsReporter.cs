@@ -37,7 +37,7 @@ public sealed class StatisticsReporter : IStatisticsReporter, IDisposable
         this.client = client ?? new HttpClient(new SocketsHttpHandler { AllowAutoRedirect = false, ConnectTimeout = TimeSpan.FromSeconds(10) });
         // Only fills in a base address when the given client has none, so the relative
         // "api/Statistics" path resolves.
-        this.client.BaseAddress ??= new Uri("https://stats.example/");
+        this.client.BaseAddress ??= ServerAddress.Resolve("https://stats.example/");
         if (ownsClient) this.client.Timeout = TimeSpan.FromSeconds(30);
         this.delay = delay ?? Task.Delay;
         try

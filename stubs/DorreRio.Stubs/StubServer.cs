@@ -1,0 +1,130 @@
+/*
+ * Stand-in for the maker's servers: the account service (visitor sign-in, users, redemption, the
+ * AI key, access tokens) and statistics, kept in memory. Redemption is billing, so every code is
+ * refused unless the test that started the server registered it through StubState.RegisterCode;
+ * the AI key goes only to a user whose SVIP such a code made active.
+ */
+using System.Collections.Concurrent;
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace DorreRio.Stubs;
+
+public sealed class StubUser
+{
+    public int Id { get; init; }
+    public string Account { get; init; } = "";
+    [JsonPropertyName("IDCode")]
+    public string IdCode { get; init; } = "";
+    public int AddedDays { get; set; }
+    public string Devices { get; init; } = "";
+    public string From { get; init; } = "visitor";
+    public string LastLoginTime { get; set; } = "";
+    public string? MembershipExpiry { get; set; }
+    public string? VipExpiry { get; set; }
+    public string Today { get; set; } = "";
+}
+
+/// <summary>What the stand-in holds. Only a test's own call registers redemption codes.</summary>
+public sealed class StubState
+{
+    internal const string TimeFormat = "yyyy-MM-dd HH:mm:ss";
+    private int nextUserId = 1000;
+    internal readonly ConcurrentDictionary<int, StubUser> Users = new();
+    internal readonly ConcurrentDictionary<string, int> Codes = new();
+    internal readonly ConcurrentDictionary<string, int> Tokens = new();
+    internal readonly ConcurrentDictionary<int, string> AlphaKeys = new();
+    public ConcurrentQueue<JsonElement> Statistics { get; } = new();
+
+    public void RegisterCode(string code, int days) => Codes[Normalize(code)] = days;
+
+    internal static string Normalize(string code) => string.Concat(code.Where(c => !char.IsWhiteSpace(c))).ToLowerInvariant();
+
+    internal static string Now() => DateTime.Now.ToString(TimeFormat, CultureInfo.InvariantCulture);
+
+    internal static DateTime? Parse(string? value) =>
+        DateTime.TryParseExact(value, TimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var time) ? time : null;
+
+    internal StubUser Visitor(string deviceId)
+    {
+        var user = Users.Values.FirstOrDefault(u => u.Devices == deviceId);
+        if (user is null)
+        {
+            var id = Interlocked.Increment(ref nextUserId);
+            user = Users.GetOrAdd(id, _ => new StubUser
+            {
+                Id = id,
+                Account = "visitor_" + id,
+                IdCode = "dr" + RandomNumberGenerator.GetString("abcdefghjkmnpqrstuvwxyz23456789", 8),
+                Devices = deviceId,
+            });
+        }
+        user.LastLoginTime = Now();
+        user.Today = DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        return user;
+    }
+
+    internal static string NewSecret(int length) => RandomNumberGenerator.GetString("abcdefghijklmnopqrstuvwxyz0123456789", length);
+}
+
+public static class StubServer
+{
+    public static WebApplication Create(string[] args, StubState state)
+    {
+        var builder = WebApplication.CreateSlimBuilder(args);
+        builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        var app = builder.Build();
+        var refused = (string message, int status) => Results.Json(new { message }, statusCode: status);
+
+        app.MapPost("api/account/visitor", (DeviceRequest request) =>
+            string.IsNullOrWhiteSpace(request.DeviceId) ? refused("设备标识无效", 400) : Results.Json(state.Visitor(request.DeviceId)));
+
+        app.MapGet("api/account/users/{id:int}", (int id) =>
+            state.Users.TryGetValue(id, out var user) ? Results.Json(user) : refused("用户不存在", 404));
+
+        app.MapPost("api/account/users/{id:int}/redeem", (int id, RedeemRequest request) =>
+        {
+            if (!state.Users.TryGetValue(id, out var user)) return refused("用户不存在", 404);
+            var code = StubState.Normalize(request.Code ?? "");
+            if (!state.Codes.TryRemove(code, out var days)) return refused("兑换码无效或已被使用", 400);
+            var svip = code.EndsWith("svip", StringComparison.Ordinal);
+            var current = StubState.Parse(svip ? user.VipExpiry : user.MembershipExpiry);
+            var start = current is { } time && time > DateTime.Now ? time : DateTime.Now;
+            var expiry = start.AddDays(days).ToString(StubState.TimeFormat, CultureInfo.InvariantCulture);
+            if (svip) user.VipExpiry = expiry; else user.MembershipExpiry = expiry;
+            user.AddedDays += days;
+            return Results.Json(new { user.MembershipExpiry, user.VipExpiry, AddedDays = days, From = "code" });
+        });
+
+        app.MapGet("api/account/alpha-key", (string deviceId) =>
+        {
+            var user = state.Users.Values.FirstOrDefault(u => u.Devices == deviceId);
+            if (user is null || StubState.Parse(user.VipExpiry) is not { } expiry || expiry <= DateTime.Now)
+                return Results.NoContent();
+            var key = state.AlphaKeys.GetOrAdd(user.Id, _ => StubState.NewSecret(32));
+            return Results.Json(new { ApiKey = key, Expiration = user.VipExpiry });
+        });
+
+        app.MapPost("api/account/token", (TokenRequest request) =>
+        {
+            if (!state.Users.ContainsKey(request.UserId)) return refused("账号鉴权失败", 401);
+            var token = StubState.NewSecret(40);
+            state.Tokens[token] = request.UserId;
+            return Results.Json(new { token });
+        });
+
+        app.MapPost("api/Statistics", (JsonElement body) =>
+        {
+            state.Statistics.Enqueue(body);
+            return Results.Text("1");
+        });
+
+        return app;
+    }
+
+    private sealed record DeviceRequest(string? DeviceId);
+    private sealed record RedeemRequest(string? Code);
+    private sealed record TokenRequest(string? AppId, string? AppSecret, int UserId);
+}

@@ -1,0 +1,95 @@
+using DorreRio.App.Models;
+using DorreRio.App.Services;
+
+namespace DorreRio.App.Tests;
+
+public sealed class AccountSessionTests : IAsyncLifetime
+{
+    private sealed class FixedHardware(string smbios, string machineGuid) : IDeviceHardwareReader
+    {
+        public string ReadSmbiosUuid() => smbios;
+        public string ReadMachineGuid() => machineGuid;
+    }
+
+    private readonly string root = Path.Combine(Path.GetTempPath(), "dorrerio-tests", Guid.NewGuid().ToString("N"));
+    private StubHost server = null!;
+
+    public async Task InitializeAsync() => server = await StubHost.StartAsync();
+
+    public async Task DisposeAsync()
+    {
+        await server.DisposeAsync();
+        if (Directory.Exists(root)) Directory.Delete(root, true);
+    }
+
+    private AccountSession Open(string smbios = "4C4C4544-0037-3010-8052-B4C04F4E3732") =>
+        new(new AccountStore(root), new DeviceIdentityProvider(new FixedHardware(smbios, "")),
+            new AccountApi(server.Client()), new StatisticsReporter(root, server.Client()));
+
+    [Fact]
+    public async Task FirstOpenSignsInAndCachesThenTheNextReusesAndRefreshes()
+    {
+        UserAccount first;
+        using (var session = Open())
+        {
+            var opened = await session.OpenAsync(CancellationToken.None);
+            Assert.False(opened.FromCache);
+            first = session.Current!;
+            Assert.True(first.IsValid);
+            Assert.False(string.IsNullOrEmpty(first.IdCode));
+            Assert.Null(first.VipExpiry);
+            Assert.True(session.Identity!.IsValid);
+            Assert.Equal(DeviceIdentitySource.Smbios, session.Identity.Source);
+        }
+
+        using (var session = Open())
+        {
+            var opened = await session.OpenAsync(CancellationToken.None);
+            Assert.True(opened.FromCache);
+            Assert.Equal(first, session.Current);
+            Assert.Null(await session.RefreshAsync(CancellationToken.None));
+            Assert.Equal(first.Id, session.Current!.Id);
+        }
+
+        for (var wait = 0; wait < 50 && server.State.Statistics.IsEmpty; wait++) await Task.Delay(100);
+        var install = Assert.Single(server.State.Statistics);
+        Assert.Equal("Z", install.GetProperty("Tag").GetString());
+        Assert.Equal(first.IdCode, install.GetProperty("Value2").GetString());
+    }
+
+    [Fact]
+    public async Task RefusedCodeKeepsMembershipAndRegisteredCodeExtendsItsTier()
+    {
+        using var session = Open();
+        await session.OpenAsync(CancellationToken.None);
+        Assert.Null(await session.GetAlphaKeyAsync(session.Identity!.DeviceId, CancellationToken.None));
+
+        var refused = await Assert.ThrowsAsync<AccountApiException>(
+            () => session.RedeemAsync("ab7cdefghijsvip", CancellationToken.None));
+        Assert.Equal("兑换码无效或已被使用", refused.Message);
+        Assert.Null(session.Current!.VipExpiry);
+
+        server.State.RegisterCode("ab7cdefghijsvip", 30);
+        var redeemed = await session.RedeemAsync("兑换码：AB7C DEFG HIJ SVIP", CancellationToken.None);
+
+        Assert.Equal(MembershipTier.Svip, redeemed.Tier);
+        var expiry = MembershipDisplay.ParseExpiry(session.Current!.VipExpiry)!.Value;
+        Assert.InRange(expiry, DateTime.Now.AddDays(29.9), DateTime.Now.AddDays(30.1));
+        Assert.Null(session.Current.MembershipExpiry);
+        var key = await session.GetAlphaKeyAsync(session.Identity.DeviceId, CancellationToken.None);
+        Assert.Equal(session.Current.VipExpiry, key!.Expiration);
+    }
+
+    [Fact]
+    public async Task IdentityFallsBackToMachineGuidThenToThePreviousOne()
+    {
+        var fromGuid = await new DeviceIdentityProvider(new FixedHardware("00000000-0000-0000-0000-000000000000", "6f1c2e0a-0b7d-4c2e-9a55-2b3f4d5e6a7b"))
+            .ResolveAsync(null, CancellationToken.None);
+        Assert.Equal(DeviceIdentitySource.MachineGuid, fromGuid.Source);
+        Assert.True(fromGuid.IsValid);
+
+        var unreadable = new DeviceIdentityProvider(new FixedHardware("FFFFFFFF-FFFF-FFFF-FFFF-FFFFFFFFFFFF", " "));
+        Assert.Equal(fromGuid, await unreadable.ResolveAsync(fromGuid, CancellationToken.None));
+        await Assert.ThrowsAsync<DeviceIdentityException>(() => unreadable.ResolveAsync(null, CancellationToken.None));
+    }
+}

@@ -1,0 +1,27 @@
+using DorreRio.Stubs;
+using Microsoft.AspNetCore.Builder;
+
+namespace DorreRio.App.Tests;
+
+/// <summary>The stand-in server, started on a free loopback port for one test.</summary>
+public sealed class StubHost : IAsyncDisposable
+{
+    private readonly WebApplication app;
+
+    private StubHost(WebApplication app, StubState state) { this.app = app; State = state; }
+
+    public StubState State { get; }
+    public Uri Address => new(app.Urls.First() + "/");
+
+    public static async Task<StubHost> StartAsync()
+    {
+        var state = new StubState();
+        var app = StubServer.Create(["--urls", "http://127.0.0.1:0"], state);
+        await app.StartAsync();
+        return new StubHost(app, state);
+    }
+
+    public HttpClient Client() => new() { BaseAddress = Address };
+
+    public async ValueTask DisposeAsync() => await app.DisposeAsync();
+}
