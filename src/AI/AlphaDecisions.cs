@@ -8,6 +8,7 @@
  */
 using System.Linq;
 using DorreRio.App.Models;
+using DorreRio.App.Support;
 
 namespace DorreRio.App.AI;
 

@@ -7,8 +7,8 @@
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Text;
-using DorreRio.App.GameLogic;
 using DorreRio.App.Models;
+using DorreRio.App.Support;
 
 namespace DorreRio.App.AI;
 

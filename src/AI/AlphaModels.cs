@@ -24,4 +24,9 @@ public enum AlphaResultKind
     Success,
     Rejected,
     Failed,
+    TimedOut,
+    Invalid,
+    NoCredit,
+    Unavailable,
+    Canceled,
 }

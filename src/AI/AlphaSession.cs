@@ -9,6 +9,7 @@
  */
 using DorreRio.App.Models;
 using System.Net.Http;
+using DorreRio.App.Support;
 
 namespace DorreRio.App.AI;
 

@@ -9,6 +9,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using DorreRio.App.AI;
+using DorreRio.App.Support;
 using DorreRio.App.ViewModels;
 
 namespace DorreRio.App.Controls;

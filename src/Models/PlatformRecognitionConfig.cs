@@ -50,3 +50,24 @@ public sealed record PlatformRecognitionConfig(
     /// </summary>
     public PlatformRecognitionConfig ToPixels(int width, int height) => this with { Top = Top.Scale(width, height), Left = Left.Scale(width, height), Right = Right.Scale(width, height), Bottom = Bottom.Scale(width, height), MingPaiLine = MingPaiLine.Scale(width, height), ShouPaiLine = ShouPaiLine.Scale(width, height) };
 }
+
+/// <summary>
+/// Reads platforms.txt: one platform a line, its fields separated by '|' (name, type, the six
+/// regions as {x,y,w,h}, then the reading settings PlatformRecognitionConfig.Parse takes). Blank
+/// lines, lines starting with '#' and rows that don't parse are skipped.
+/// </summary>
+public static class PlatformConfigParser
+{
+    public static IEnumerable<PlatformEntry> Parse(string text)
+    {
+        foreach (var line in text.Split('\n'))
+        {
+            var row = line.Trim();
+            if (row.Length == 0 || row.StartsWith('#')) continue;
+            var fields = row.Split('|').Select(field => field.Trim()).ToArray();
+            if (fields.Length >= 2 && int.TryParse(fields[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var type)
+                && PlatformRecognitionConfig.Parse(fields) is { } config)
+                yield return new PlatformEntry(fields[0], type, "", "", "", config);
+        }
+    }
+}

@@ -60,24 +60,24 @@ public static class CardComparison
         // larger sizes use Many.
         Func<int, int, int, int, int, int, int, Result> rule = min switch
         {
-            1 when a.Count == b.Count => ComparisonRules.OneSameCount,
-            1 => ComparisonRules.OneDifferentCount,
-            2 when a.Count == b.Count => ComparisonRules.TwoSameCount,
-            2 => ComparisonRules.TwoDifferentCount,
-            3 when a.Count == b.Count => ComparisonRules.ThreeSameCount,
-            3 => ComparisonRules.ThreeDifferentCount,
-            4 when a.Count == b.Count => ComparisonRules.FourSameCount,
-            4 => ComparisonRules.FourDifferentCount,
-            5 when a.Count == b.Count => ComparisonRules.FiveSameCount,
-            5 => ComparisonRules.FiveDifferentCount,
-            6 when a.Count == b.Count => ComparisonRules.SixSameCount,
-            6 => ComparisonRules.SixDifferentCount,
-            7 when a.Count == b.Count => ComparisonRules.SevenSameCount,
-            7 => ComparisonRules.SevenDifferentCount,
-            8 when a.Count == b.Count => ComparisonRules.EightSameCount,
-            8 => ComparisonRules.EightDifferentCount,
-            9 => ComparisonRules.Nine,
-            _ => ComparisonRules.Many
+            1 when a.Count == b.Count => DorreRioCheckStrategies.Strategy01,
+            1 => DorreRioCheckStrategies.Strategy02,
+            2 when a.Count == b.Count => DorreRioCheckStrategies.Strategy03,
+            2 => DorreRioCheckStrategies.Strategy04,
+            3 when a.Count == b.Count => DorreRioCheckStrategies.Strategy05,
+            3 => DorreRioCheckStrategies.Strategy06,
+            4 when a.Count == b.Count => DorreRioCheckStrategies.Strategy07,
+            4 => DorreRioCheckStrategies.Strategy08,
+            5 when a.Count == b.Count => DorreRioCheckStrategies.Strategy09,
+            5 => DorreRioCheckStrategies.Strategy10,
+            6 when a.Count == b.Count => DorreRioCheckStrategies.Strategy11,
+            6 => DorreRioCheckStrategies.Strategy12,
+            7 when a.Count == b.Count => DorreRioCheckStrategies.Strategy13,
+            7 => DorreRioCheckStrategies.Strategy14,
+            8 when a.Count == b.Count => DorreRioCheckStrategies.Strategy15,
+            8 => DorreRioCheckStrategies.Strategy16,
+            9 => DorreRioCheckStrategies.Strategy17,
+            _ => DorreRioCheckStrategies.Strategy18
         };
         return rule(Math.Min(a.Count, b.Count), Math.Max(a.Count, b.Count), aFull.Values.Sum(), bFull.Values.Sum(), rankEqual, fullEqual, near);
     }

@@ -78,9 +78,11 @@ public sealed class ManagedRecognizer : ICardImageRecognizer, IDisposable
     /// The rules argument is not read; the bundled template file must exist and yield at least one
     /// template, or construction throws.
     /// </summary>
+    public static string TemplatePath { get; } = Path.Combine(AppContext.BaseDirectory, "Assets", "Recognition", "hl.json");
+
     public ManagedRecognizer(RecognitionRules rules)
     {
-        var path = Path.Combine(AppContext.BaseDirectory, "Assets", "Recognition", "hl.json");
+        var path = TemplatePath;
         if (!File.Exists(path)) throw new RecognitionException("缺少识别模板，请重新安装完整程序。");
         _templates = LoadTemplates(path);
         if (_templates.Count == 0) throw new RecognitionException("识别模板为空，请重新安装完整程序。");

@@ -16,7 +16,7 @@ namespace DorreRio.App.Recognition;
 
 /// P/Invoke bridge to the native recognition core in `DorreRioNative.dll`.
 /// Every call into a session is serialized by a single lock.
-public sealed class NativeRecognizer : ICardImageRecognizer
+public sealed class NativeRecognizer : ICardImageRecognizer, IFrameSkipState
 {
     // Pinned fingerprints of the native core and the recognition template; the build info
     // reported by the native library must carry exactly these values.
@@ -42,7 +42,7 @@ public sealed class NativeRecognizer : ICardImageRecognizer
     /// </summary>
     public bool FrameSkipped { get; private set; }
     public NativeRecognizer(RecognitionRules rules) : this(rules, null) { }
-    internal NativeRecognizer(RecognitionRules rules, IMembershipEntitlement? membership)
+    internal NativeRecognizer(RecognitionRules rules, NativeMembershipSession? membership)
     {
         _templatePath = Constants.Path;
         try
@@ -256,7 +256,7 @@ public sealed class NativeRecognizer : ICardImageRecognizer
     /// </summary>
     [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] private static extern NativeHandle wc_create();
     [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
-    private static extern NativeHandle wc_create_for_member(IMembershipEntitlement.NativeMembershipHandle entitlement);
+    private static extern NativeHandle wc_create_for_member(SafeNativeContext entitlement);
     [DllImport(Library, CallingConvention = CallingConvention.Cdecl)] private static extern void wc_destroy(IntPtr session);
     /// <summary>
     /// Frees the buffers the core hands back from wc_process and wc_bitmap.
@@ -283,4 +283,12 @@ public sealed class NativeRecognizer : ICardImageRecognizer
         byte[] pixels, long length, int width, int height, int rowStride, int pixelStride,
         int orientation, int thresholdGray, out IntPtr bitmapPointer, out int outputWidth,
         out int outputHeight, out int outputRowStride, out long byteCount);
+}
+
+/// <summary>
+/// The native core's recognition template, shipped beside the program with the core.
+/// </summary>
+internal static class Constants
+{
+    internal static string Path { get; } = System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "Recognition", "cards.wct");
 }

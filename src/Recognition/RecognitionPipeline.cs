@@ -77,8 +77,8 @@ public sealed class RecognitionPipeline : IRecognitionPipeline, IDisposable
     /// Starts as a finished null task, so the loop's cleanup can always await it even when Activate
     /// was never called.
     /// </summary>
-    private Task<A.d?> membershipStart = Task.FromResult<A.d?>(null);
-    private A.d? authoritativeMembership;
+    private Task<NativeMembershipSession?> membershipStart = Task.FromResult<NativeMembershipSession?>(null);
+    private NativeMembershipSession? authoritativeMembership;
     private int activation;
     /// <summary>
     /// Set once, when the loop ends or Dispose runs. After that, Activate does nothing and
@@ -131,7 +131,7 @@ public sealed class RecognitionPipeline : IRecognitionPipeline, IDisposable
                 // The membership token is linked to the pipeline token, so Dispose cancels the
                 // membership start too.
                 membershipCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellation.Token);
-                membershipStart = A.d.A(context, membershipCancellation.Token);
+                membershipStart = NativeMembershipSession.OpenAsync(context, membershipCancellation.Token);
             }
             activated.TrySetResult();
         }
@@ -244,7 +244,7 @@ public sealed class RecognitionPipeline : IRecognitionPipeline, IDisposable
                                 if (started.TrySetResult()) {
                                     await activated.Task.WaitAsync(cancellation.Token).ConfigureAwait(false);
                                     authoritativeMembership = await membershipStart.ConfigureAwait(false);
-                                    authoritativeMembership?.a();
+                                    authoritativeMembership?.EnsureCurrent();
                                 }
                                 cancellation.Token.ThrowIfCancellationRequested();
                                 var direction = rules.Selection.Direction;
@@ -253,11 +253,11 @@ public sealed class RecognitionPipeline : IRecognitionPipeline, IDisposable
                                 // swap: a 1080×1920 frame becomes 1920×1080.
                                 int engineWidth = imageRotation is 90 or 270 ? frame.Height : frame.Width;
                                 int engineHeight = imageRotation is 90 or 270 ? frame.Width : frame.Height;
-                                // When A.e.A reports true, the old recognizer is unhooked from the
+                                // When HasChanged reports true, the old recognizer is unhooked from the
                                 // state's events before it is disposed, so the state never calls
                                 // into a disposed instance. The state is then resized, and it
                                 // publishes its initial snapshot only for the very first engine.
-                                if (A.e.A(inputSize, frame.Width, frame.Height)) {
+                                if (FrameSizeTolerance.HasChanged(inputSize, frame.Width, frame.Height)) {
                                     bool firstEngine = inputSize.Item1 == 0;
                                     if (recognition is not null && commandedState is not null) {
                                         commandedState.RecognizerUpdate -= recognition.Set;
@@ -275,7 +275,7 @@ public sealed class RecognitionPipeline : IRecognitionPipeline, IDisposable
                                 // recognizer.
                                 if (recognition is null) {
                                     recognition = factory(rules);
-                                    var modelPath = A.F.Path;
+                                    var modelPath = recognition is ManagedRecognizer ? ManagedRecognizer.TemplatePath : Constants.Path;
                                     recognition.SetContext(null);
                                     recognition.Init(modelPath);
                                     recognition.SetMaxH("200+200"); recognition.SetMinH("0"); recognition.SetShouPaiMaxY("0"); recognition.SetGameEnd("1"); recognition.SetGuandanCheck("0"); recognition.SetMakerCheckBlack("0");
@@ -296,7 +296,7 @@ public sealed class RecognitionPipeline : IRecognitionPipeline, IDisposable
                                     // width×4 whatever the capture stride was.
                                     result = recognition.ProcessImage(new AndroidNativeImage(rgba, frame.Width, frame.Height, frame.Width * 4, 4, imageRotation, "frame", 0, 0, 0, 0));
                                 } finally { ArrayPool<byte>.Shared.Return(rgba, true); }
-                                if (recognition is A.E alpha && alpha.FrameSkipped) continue;
+                                if (recognition is IFrameSkipState alpha && alpha.FrameSkipped) continue;
                                 // A null result becomes an empty frame with the engine size, so
                                 // the state still receives an update.
                                 var parsed = result is null
@@ -370,7 +370,17 @@ public sealed class RecognitionPipeline : IRecognitionPipeline, IDisposable
         }
     }
 
-    private ICardImageRecognizer BuildRecognizer(RecognitionRules rules) => new NativeRecognizer(rules, authoritativeMembership);
+    /// <summary>
+    /// Where the native core can't be loaded, recognition runs on the managed recognizer.
+    /// </summary>
+    private ICardImageRecognizer BuildRecognizer(RecognitionRules rules)
+    {
+        try { return new NativeRecognizer(rules, authoritativeMembership); }
+        catch (RecognitionException exception) when (exception.InnerException is DllNotFoundException or BadImageFormatException or EntryPointNotFoundException)
+        {
+            return new ManagedRecognizer(rules);
+        }
+    }
 
     /// <summary>
     /// Only signals the loop to stop: it cancels the token, disposes the AI session and cancels any

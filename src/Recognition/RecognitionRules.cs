@@ -1,8 +1,10 @@
 /*
  * Holds the settings for one recognition run (capture selection, display settings, counter state,
  * opponent-preview flag, membership context and optional AI inputs) and turns them into the
- * all-string key/value configuration the recognizer receives. Matches lets a caller tell whether a
- * new set of rules differs from the one already running.
+ * all-string key/value configuration the recognizer receives. The game choice gives the deck,
+ * players and bottom cards through GameRules, and the play regions come from the chosen custom area
+ * or platform, else from the defaults. Matches lets a caller tell whether a new set of rules
+ * differs from the one already running.
  */
 using System.Collections.Generic;
 using System.Globalization;
@@ -11,16 +13,53 @@ using DorreRio.App.Models;
 
 namespace DorreRio.App.Recognition;
 
-public sealed class RecognitionRules(CaptureSelection selection, DisplaySettings display, CounterState state, bool includeOpponentPreviews, A.D? membershipContext, string? aiGame, AlphaRuntime? aiRuntime = null, string? aiAccessToken = null)
+/// <summary>The part of the game choice that recognition reads.</summary>
+public sealed record CaptureSelection(string Game, string Rule, string Direction, bool FlipCards)
 {
-    public CaptureSelection Selection { get; } = selection;
-    public DisplaySettings Display { get; } = display;
-    public CounterState State { get; } = state;
-    public bool IncludeOpponentPreviews { get; } = includeOpponentPreviews;
-    public A.D? MembershipContext { get; } = membershipContext;
-    public string? AiGame { get; } = aiGame;
-    public AlphaRuntime? AiRuntime { get; } = aiRuntime;
-    public string? AiAccessToken { get; } = aiAccessToken;
+    private static readonly byte[] Black = [0, 0, 0];
+    public IReadOnlyList<byte> BlackColor { get; init; } = Black;
+}
+
+public sealed record DisplaySettings(bool Duplicate = false, bool SkipDuplicate = false, bool Deinterlace = false, int Speed = 0, int CardBack = 0);
+
+public sealed record CounterState(bool Deal = false, bool ShowComplete = false, bool DealComplete = false);
+
+public sealed class RecognitionRules(GameSelection game, IReadOnlyList<PlatformEntry> platforms)
+{
+    public CaptureSelection Selection { get; } = new(game.Game, game.Rule, game.Direction, game.FlipCards);
+    public DisplaySettings Display { get; init; } = new();
+    public CounterState State { get; init; } = new();
+    public bool IncludeOpponentPreviews { get; init; }
+    internal NativeMembershipContext? MembershipContext { get; init; }
+    public string? AiGame { get; init; }
+    public AlphaRuntime? AiRuntime { get; init; }
+    public string? AiAccessToken { get; init; }
+    public int Players { get; } = game.Players;
+    /// <summary>Cards of each display label in the game's deck.</summary>
+    public IReadOnlyDictionary<string, int> Deck { get; } = GameRules.Deck(game);
+    public int Total => Deck.Values.Sum();
+    public int BottomCards { get; } = GameRules.BottomCards(game);
+    /// <summary>The chosen platform's type, or null when none was chosen.</summary>
+    public int? Type { get; } = game.PlatformType;
+    /// <summary>Three-player 斗地主 with AI hints, which need the landlord's bottom cards.</summary>
+    public bool AlphaDou => AiGame == "ddz";
+    public PlatformRecognitionConfig Platform { get; } = PlatformFor(game, platforms);
+
+    /// <summary>Ranks 3 to 10 by number, then J, Q, K, A and 2 for 11 to 15, 小王 for 16 and 大王 for 17.</summary>
+    public static string RankLabel(int rank) => rank switch
+    {
+        17 => "大王", 16 => "小王", 15 => "2", 14 => "A", 13 => "K", 12 => "Q", 11 => "J",
+        _ => rank.ToString(CultureInfo.InvariantCulture),
+    };
+
+    private static PlatformRecognitionConfig PlatformFor(GameSelection game, IReadOnlyList<PlatformEntry> platforms)
+    {
+        var defaults = PlatformRecognitionConfig.Default(game.Players, game.Game == "斗地主");
+        if (game.CustomAreaEnabled && game.CustomAreas.FirstOrDefault(area => area.Id == game.SelectedAreaId) is { } area)
+            return defaults with { Top = area.Top, Left = area.Left, Right = area.Right, Bottom = area.Bottom };
+        return platforms.FirstOrDefault(platform => platform.Type == game.PlatformType && platform.Name == game.Platform)?.Recognition
+            ?? defaults;
+    }
 
     /// <summary>
     /// Every value is a string: switches are "1"/"0", except debugMode, onlyFp32 and
