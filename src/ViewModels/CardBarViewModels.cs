@@ -138,3 +138,6 @@ public static class CardBarFonts
     public static FontFamily Regular { get; } = new(ResourceBase, "./#Roboto");
     public static FontFamily Label { get; } = new(ResourceBase, "./#QiHeiVar-vivo 70");
 }
+
+/// <summary>One run of played-cards text with its colour (#RRGGBB) and font.</summary>
+public sealed record CardBarTextRun(string Text, string Color, bool UseLabelFont);
