@@ -7,6 +7,8 @@
  * raise them all whenever settings change.
  */
 using System.Text.Json;
+using DorreRio.App.AI;
+using DorreRio.App.Controls;
 using DorreRio.App.Infrastructure;
 using DorreRio.App.Models;
 using DorreRio.App.Recognition;
@@ -24,6 +26,7 @@ public sealed class CardBarViewModel : ObservableObject
     private CardBarSnapshot? snapshot;
     private bool light;
     private bool refreshing;
+    private bool aiEnabled;
     public IReadOnlyList<CardBarRankViewModel> Cards { get; private set; } = [];
     public IReadOnlyList<CardBarPlayerViewModel> Players { get; private set; } = [];
     /// <summary>
@@ -69,15 +72,24 @@ public sealed class CardBarViewModel : ObservableObject
     public System.Windows.Thickness CardContentMargin => new(0, 2 * LayoutScale, 0, 2 * LayoutScale);
     public System.Windows.Thickness CardTopMargin => new(2 * LayoutScale, 0, 2 * LayoutScale, LayoutScale);
     public System.Windows.Thickness CardBottomMargin => new(2 * LayoutScale, LayoutScale, 2 * LayoutScale, 0);
+    /// <summary>AI hints show only while this run started with them and the session keeps them on.</summary>
+    public bool AiEnabled => aiEnabled;
+    /// <summary>The hint of the latest snapshot, while AI is on.</summary>
+    public AlphaHint? AiHint => aiEnabled ? snapshot?.AiHint : null;
+    public double AiFontSize => 16 * ActionScale;
+    /// <summary>Wide enough for fifteen cards with their index and win rate; four lines high.</summary>
+    public double AiWindowWidth => AiAdviceLayout.WindowWidth(AiFontSize, 1);
+    public double AiWindowHeight => Math.Ceiling(AiFontSize * 1.5 * 4 + AiAdviceLayout.HorizontalPadding * 2 + 2);
 
     /// <summary>生成当前配置的脱离引用副本，供卡牌条独占读取。</summary>
     public static AppState CaptureConfiguration(AppState state) =>
         JsonSerializer.Deserialize<AppState>(JsonSerializer.SerializeToUtf8Bytes(state))!;
 
     /// <summary>使用主窗口的当前规则和展示配置建立初始界面。</summary>
-    public void Configure(AppState state, CardBarDisplaySettings? displaySettings = null)
+    public void Configure(AppState state, CardBarDisplaySettings? displaySettings = null, bool aiEnabled = false)
     {
         configuration = CaptureConfiguration(state);
+        this.aiEnabled = aiEnabled;
         // Starts from the rule set's initial snapshot with an empty list, so the rows show
         // starting counts before any Update arrives.
         snapshot = new CardRecognitionState(new RecognitionRules(configuration.Game, [])).InitialSnapshot();
@@ -85,6 +97,15 @@ public sealed class CardBarViewModel : ObservableObject
         // Rows take light and LayoutScale when they are built, so a theme or size change needs
         // Rebuild as well as notification.
         NotifyDisplay(); Rebuild();
+        Raise(nameof(AiEnabled)); Raise(nameof(AiHint));
+    }
+
+    /// <summary>Turns the AI hints off for the rest of this run.</summary>
+    public void DisableAi()
+    {
+        if (!aiEnabled) return;
+        aiEnabled = false;
+        Raise(nameof(AiEnabled)); Raise(nameof(AiHint));
     }
 
     /// <summary>应用主窗口提交的展示配置；尺寸变化时返回 true 以重建原生窗口。</summary>
@@ -132,7 +153,8 @@ public sealed class CardBarViewModel : ObservableObject
             nameof(PreferredWidth), nameof(PreferredHeight), nameof(LayoutScale),
             nameof(ActionScale), nameof(ActionMargin), nameof(CardPaneWidth), nameof(OutlineThickness),
             nameof(CardCornerRadius), nameof(PlayerCornerRadius), nameof(CardContentMargin),
-            nameof(CardTopMargin), nameof(CardBottomMargin), nameof(BaseHeight)}) Raise(name);
+            nameof(CardTopMargin), nameof(CardBottomMargin), nameof(BaseHeight), nameof(AiFontSize),
+            nameof(AiWindowWidth), nameof(AiWindowHeight)}) Raise(name);
     }
 
     /// <summary>用计算写入的快照更新剩余牌数和已出牌文本。</summary>
@@ -141,6 +163,9 @@ public sealed class CardBarViewModel : ObservableObject
         // Stored as a copy so the caller can keep changing its own snapshot.
         snapshot = value.Copy();
         UpdateValues();
+        // The AI session reports itself off once SVIP lapses, and it stays off.
+        if (aiEnabled && !value.AiEnabled) DisableAi();
+        else Raise(nameof(AiHint));
     }
 
     /// <summary>清除已识别的计算快照，只保留静态牌堆布局。</summary>

@@ -1,8 +1,9 @@
 /*
  * Stand-in for the maker's servers: the account service (visitor sign-in, users, redemption, the
- * AI key, access tokens) and statistics, kept in memory. Redemption is billing, so every code is
- * refused unless the test that started the server registered it through StubState.RegisterCode;
- * the AI key goes only to a user whose SVIP such a code made active.
+ * AI key, access tokens), statistics and the AI play service, kept in memory. Redemption is
+ * billing, so every code is refused unless the test that started the server registered it through
+ * StubState.RegisterCode; the AI key goes only to a user whose SVIP such a code made active. The
+ * AI answers from the request alone: the smallest legal single, pair or triple, or a pass.
  */
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -39,6 +40,13 @@ public sealed class StubState
     public ConcurrentQueue<JsonElement> Statistics { get; } = new();
 
     public void RegisterCode(string code, int days) => Codes[Normalize(code)] = days;
+
+    /// <summary>A key for the AI service, as the account service would issue it to an SVIP user.</summary>
+    public void RegisterAlphaKey(string key) => AlphaKeys[-AlphaKeys.Count - 1] = key;
+
+    public int AiRequests => aiRequests;
+    private int aiRequests;
+    internal void CountAiRequest() => Interlocked.Increment(ref aiRequests);
 
     internal static string Normalize(string code) => string.Concat(code.Where(c => !char.IsWhiteSpace(c))).ToLowerInvariant();
 
@@ -115,6 +123,17 @@ public static class StubServer
             return Results.Json(new { token });
         });
 
+        app.MapPost("api/ai/can_be_landlord", (HttpRequest request) => Ai(request, state, form =>
+        {
+            // Jokers count two and each 2 counts one; the stronger the hand, the higher the bid.
+            var hand = form["player_hand_cards"].ToString();
+            var strength = hand.Count(c => c is 'X' or 'D') * 2 + hand.Count(c => c == '2');
+            var landlord = Math.Min(0.9, 0.3 + strength * 0.1);
+            return Results.Json(new { code = Math.Clamp(1 + strength / 2, 1, 3), landlord_win_rate = landlord, farmer_win_rate = 1 - landlord });
+        }));
+        app.MapPost("api/ai/v2/threedou/predict", (HttpRequest request) => Ai(request, state, Predict));
+        app.MapPost("api/ai/v2/paodekuai/predict", (HttpRequest request) => Ai(request, state, Predict));
+
         app.MapPost("api/Statistics", (JsonElement body) =>
         {
             state.Statistics.Enqueue(body);
@@ -122,6 +141,51 @@ public static class StubServer
         });
 
         return app;
+    }
+
+    private const string Ranks = "3456789TJQKA2XD";
+
+    /// <summary>Checks the key, reads the form, and rejects a hand that holds unknown cards.</summary>
+    private static async Task<IResult> Ai(HttpRequest request, StubState state, Func<IFormCollection, IResult> answer)
+    {
+        state.CountAiRequest();
+        var key = request.Headers["apikey"].ToString();
+        if (!state.AlphaKeys.Values.Contains(key)) return Results.Json(new { error_code = 401 }, statusCode: 400);
+        var form = await request.ReadFormAsync();
+        var hand = form["player_hand_cards"].ToString();
+        if (hand.Length == 0 || hand.Any(c => !Ranks.Contains(c))) return Results.Json(new { error_code = 40001 }, statusCode: 400);
+        return answer(form);
+    }
+
+    /// <summary>
+    /// A card seen more often than the deck holds makes the state impossible. Otherwise the answer
+    /// beats the last play with the smallest group of the same size, or leads the smallest single
+    /// and pair; a pass is offered when following.
+    /// </summary>
+    private static IResult Predict(IFormCollection form)
+    {
+        var hand = form["player_hand_cards"].ToString();
+        var actions = form["card_play_action_seq"].ToString().Split(',');
+        var seen = hand + form["other_hand_cards"] + string.Concat(actions);
+        if (seen.GroupBy(c => c).Any(group => group.Count() > (group.Key is 'X' or 'D' ? 1 : 4)))
+            return Results.Json(new { error_code = 40001 }, statusCode: 400);
+        var groups = hand.GroupBy(c => c).OrderBy(group => Ranks.IndexOf(group.Key)).ToArray();
+        var last = actions.Reverse().Take(2).FirstOrDefault(action => action.Length > 0) ?? "";
+        List<string> options = [];
+        if (last.Length == 0)
+        {
+            options.Add(groups[0].Key.ToString());
+            if (groups.FirstOrDefault(group => group.Count() >= 2) is { } pair) options.Add(new string(pair.Key, 2));
+        }
+        else
+        {
+            if (last.Distinct().Count() == 1 && groups.FirstOrDefault(group => group.Count() >= last.Length
+                    && Ranks.IndexOf(group.Key) > Ranks.IndexOf(last[0])) is { } higher)
+                options.Add(new string(higher.Key, last.Length));
+            options.Add("");
+        }
+        var rates = options.Select((option, index) => new object[] { option, Math.Round(0.6 - index * 0.1 + option.Length / 100.0, 2) }).ToArray();
+        return Results.Json(new { code = 0, result = rates, win_rates = rates });
     }
 
     private sealed record DeviceRequest(string? DeviceId);

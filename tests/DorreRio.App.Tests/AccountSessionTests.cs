@@ -40,6 +40,8 @@ public sealed class AccountSessionTests : IAsyncLifetime
             Assert.Null(first.VipExpiry);
             Assert.True(session.Identity!.IsValid);
             Assert.Equal(DeviceIdentitySource.Smbios, session.Identity.Source);
+            // The install statistic goes out in the background while the session lives.
+            for (var wait = 0; wait < 50 && server.State.Statistics.IsEmpty; wait++) await Task.Delay(100);
         }
 
         using (var session = Open())
@@ -51,7 +53,7 @@ public sealed class AccountSessionTests : IAsyncLifetime
             Assert.Equal(first.Id, session.Current!.Id);
         }
 
-        for (var wait = 0; wait < 50 && server.State.Statistics.IsEmpty; wait++) await Task.Delay(100);
+        await Task.Delay(300);
         var install = Assert.Single(server.State.Statistics);
         Assert.Equal("Z", install.GetProperty("Tag").GetString());
         Assert.Equal(first.IdCode, install.GetProperty("Value2").GetString());
