@@ -1,9 +1,10 @@
 /*
  * Stand-in for the maker's servers: the account service (visitor sign-in, users, redemption, the
- * AI key, access tokens), statistics and the AI play service, kept in memory. Redemption is
- * billing, so every code is refused unless the test that started the server registered it through
- * StubState.RegisterCode; the AI key goes only to a user whose SVIP such a code made active. The
- * AI answers from the request alone: the smallest legal single, pair or triple, or a pass.
+ * AI key, access tokens), statistics, the platform list and the AI play service, kept in memory.
+ * Redemption is billing, so every code is refused unless the test that started the server
+ * registered it through StubState.RegisterCode; the AI key goes only to a user whose SVIP such a
+ * code made active. The AI answers from the request alone: the smallest legal single, pair or
+ * triple, or a pass.
  */
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -43,6 +44,10 @@ public sealed class StubState
 
     /// <summary>A key for the AI service, as the account service would issue it to an SVIP user.</summary>
     public void RegisterAlphaKey(string key) => AlphaKeys[-AlphaKeys.Count - 1] = key;
+
+    /// <summary>The platform list, as JSON; the program's bundled list unless a test sets another.</summary>
+    public string PlatformsJson { get; set; } = File.Exists(Path.Combine(AppContext.BaseDirectory, "platforms.json"))
+        ? File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "platforms.json")) : "[]";
 
     public int AiRequests => aiRequests;
     private int aiRequests;
@@ -133,6 +138,8 @@ public static class StubServer
         }));
         app.MapPost("api/ai/v2/threedou/predict", (HttpRequest request) => Ai(request, state, Predict));
         app.MapPost("api/ai/v2/paodekuai/predict", (HttpRequest request) => Ai(request, state, Predict));
+
+        app.MapGet("api/platforms", () => Results.Text(state.PlatformsJson, "application/json"));
 
         app.MapPost("api/Statistics", (JsonElement body) =>
         {
