@@ -345,6 +345,26 @@ public partial class CustomerChatWindow : Window
         await viewModel!.SendImageFilesAsync(files);
     }
 
+    private async void PickImage_Click(object sender, RoutedEventArgs e)
+    {
+        if (viewModel?.CanSendImage != true) return;
+        var dialog = new Microsoft.Win32.OpenFileDialog
+        {
+            Title = "选择图片",
+            Filter = "图片|*.png;*.jpg;*.jpeg;*.bmp;*.gif",
+            Multiselect = true,
+        };
+        if (dialog.ShowDialog(this) != true) return;
+        // The same checks as a drop: a bad pick is shown and nothing is sent.
+        var error = CustomerChatWindowViewModel.ImageFileError(dialog.FileNames);
+        if (error != null)
+        {
+            viewModel.ErrorText = error;
+            return;
+        }
+        await viewModel.SendImageFilesAsync(dialog.FileNames);
+    }
+
     private void Image_Click(object sender, MouseButtonEventArgs e)
     {
         // Only rows with a non-null image path open the viewer. Any failure while loading or

@@ -29,6 +29,8 @@ public sealed class StubUser
     public string Today { get; set; } = "";
 }
 
+public sealed record StubChatMessage(long Id, string From, string To, string Type, string Content, long CreatedAt);
+
 /// <summary>What the stand-in holds. Only a test's own call registers redemption codes.</summary>
 public sealed class StubState
 {
@@ -38,6 +40,8 @@ public sealed class StubState
     internal readonly ConcurrentDictionary<string, int> Codes = new();
     internal readonly ConcurrentDictionary<string, int> Tokens = new();
     internal readonly ConcurrentDictionary<int, string> AlphaKeys = new();
+    internal readonly List<StubChatMessage> Chat = [];
+    internal readonly ConcurrentQueue<string> Complaints = new();
     public ConcurrentQueue<JsonElement> Statistics { get; } = new();
 
     public void RegisterCode(string code, int days) => Codes[Normalize(code)] = days;
@@ -139,6 +143,41 @@ public static class StubServer
         app.MapPost("api/ai/v2/threedou/predict", (HttpRequest request) => Ai(request, state, Predict));
         app.MapPost("api/ai/v2/paodekuai/predict", (HttpRequest request) => Ai(request, state, Predict));
 
+        // The chat: every conversation between an owner and a peer, by the owner's access token.
+        StubUser? Caller(HttpRequest request) =>
+            state.Tokens.TryGetValue(request.Headers.Authorization.ToString().Replace("Bearer ", ""), out var id)
+            && state.Users.TryGetValue(id, out var user) ? user : null;
+        app.MapGet("api/chat/messages", (HttpRequest request, string peer, int page, int pageSize, long? since) =>
+        {
+            if (Caller(request) is not { } user) return refused("账号鉴权失败", 401);
+            StubChatMessage[] messages;
+            lock (state.Chat)
+                messages = [.. state.Chat.Where(m => (m.From == user.IdCode && m.To == peer || m.From == peer && m.To == user.IdCode)
+                    && (since is null || m.CreatedAt > since))];
+            var items = messages.Skip((Math.Max(1, page) - 1) * pageSize).Take(pageSize);
+            return Results.Json(new { items, total = messages.Length, pageIndex = page, pageSize });
+        });
+        app.MapPost("api/chat/messages", (HttpRequest request, ChatSend body) =>
+        {
+            if (Caller(request) is not { } user) return refused("账号鉴权失败", 401);
+            if (string.IsNullOrWhiteSpace(body.Peer) || body.Type is not ("text" or "image") || string.IsNullOrEmpty(body.Content))
+                return refused("消息无效", 400);
+            lock (state.Chat)
+            {
+                // Times only go forward, so the order of a conversation is its order of arrival.
+                var now = Math.Max(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), state.Chat.Count == 0 ? 0 : state.Chat[^1].CreatedAt + 1);
+                var message = new StubChatMessage(state.Chat.Count + 1, user.IdCode, body.Peer, body.Type, body.Content, now);
+                state.Chat.Add(message);
+                return Results.Json(message);
+            }
+        });
+        app.MapPost("api/chat/complaints", (HttpRequest request, ChatComplaint body) =>
+        {
+            if (Caller(request) is not { } user) return refused("账号鉴权失败", 401);
+            state.Complaints.Enqueue(user.IdCode + ": " + body.Reason);
+            return Results.Json(new { ok = true });
+        });
+
         app.MapGet("api/platforms", () => Results.Text(state.PlatformsJson, "application/json"));
 
         app.MapPost("api/Statistics", (JsonElement body) =>
@@ -195,6 +234,8 @@ public static class StubServer
         return Results.Json(new { code = 0, result = rates, win_rates = rates });
     }
 
+    private sealed record ChatSend(string? Peer, string? Type, string? Content);
+    private sealed record ChatComplaint(string? Reason);
     private sealed record DeviceRequest(string? DeviceId);
     private sealed record RedeemRequest(string? Code);
     private sealed record TokenRequest(string? AppId, string? AppSecret, int UserId);
