@@ -1,5 +1,6 @@
 /*
- * Picks a window for the given owner handle and starts a capture session.
+ * Picks a window for the given owner handle and starts a capture session; a cancelled pick gives
+ * null.
  */
 using DorreRio.App.Models;
 
@@ -7,5 +8,5 @@ namespace DorreRio.App.Services;
 
 public interface IWindowCaptureService
 {
-    Task<IWindowCaptureSession> PickAndStartAsync(nint owner, Action<string> stopped, CancellationToken cancellationToken);
+    Task<IWindowCaptureSession?> PickAndStartAsync(nint owner, Action<string> stopped, CancellationToken cancellationToken);
 }
