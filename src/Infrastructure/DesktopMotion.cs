@@ -15,7 +15,7 @@ public static class DesktopMotion
     public static bool IsEnabled => SystemParameters.ClientAreaAnimation
                                     && !(AppContext.TryGetSwitch("DorreRio.DisableAnimations", out var disabled) && disabled);
 
-    public static void To(Animatable target, DependencyProperty property, double value, int milliseconds, Action? completed = null)
+    public static void To(Animatable target, DependencyProperty property, double value, int milliseconds = 140, Action? completed = null)
     {
         if (!IsEnabled)
         {

@@ -11,7 +11,7 @@ namespace DorreRio.App.Infrastructure;
 public static class DesktopTree
 {
     /// <summary>Walks content, logical and visual parents without depending on a specific container type.</summary>
-    public static DependencyObject? Parent(DependencyObject? value) => value switch
+    public static DependencyObject? Parent(this DependencyObject? value) => value switch
     {
         FrameworkContentElement content => content.Parent,
         Visual or System.Windows.Media.Media3D.Visual3D => VisualTreeHelper.GetParent(value),
@@ -21,7 +21,7 @@ public static class DesktopTree
     /// <summary>
     /// Counts the element itself as within its ancestor, and returns false when value is null.
     /// </summary>
-    public static bool IsWithin(DependencyObject? value, DependencyObject ancestor)
+    public static bool IsWithin(this DependencyObject? value, DependencyObject ancestor)
     {
         while (value is not null)
         {
@@ -51,7 +51,7 @@ public static class DesktopTree
     /// Lazy, depth-first enumeration over visual children only, yielding each parent before its
     /// children. Recursion depth follows the tree depth.
     /// </summary>
-    public static IEnumerable<T> Descendants<T>(DependencyObject? value) where T : DependencyObject
+    public static IEnumerable<T> Descendants<T>(this DependencyObject? value) where T : DependencyObject
     {
         for (var i = 0; i < VisualTreeHelper.GetChildrenCount(value); i++)
         {

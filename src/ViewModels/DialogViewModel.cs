@@ -10,11 +10,11 @@ using DorreRio.App.Services;
 
 namespace DorreRio.App.ViewModels;
 
-public sealed class DialogViewModel(string title, string body, string actionText, System.Action action)
+public sealed class DialogViewModel(string title, string body, string? actionText, System.Action action)
 {
     public string Title { get; } = title;
     public string Body { get; } = body;
-    public string ActionText { get; } = actionText;
+    public string? ActionText { get; } = actionText;
     public ChoiceItem[] Choices { get; init; } = System.Array.Empty<ChoiceItem>();
     public bool HasAction => ActionText != null;
     public bool HasChoices => Choices.Length > 0;
