@@ -3,23 +3,12 @@ using DorreRio.App.Services;
 
 namespace DorreRio.App.Tests;
 
-public sealed class AccountSessionTests : IAsyncLifetime
+public sealed class AccountSessionTests : ServerTest
 {
     private sealed class FixedHardware(string smbios, string machineGuid) : IDeviceHardwareReader
     {
         public string ReadSmbiosUuid() => smbios;
         public string ReadMachineGuid() => machineGuid;
-    }
-
-    private readonly string root = Path.Combine(Path.GetTempPath(), "dorrerio-tests", Guid.NewGuid().ToString("N"));
-    private StubHost server = null!;
-
-    public async Task InitializeAsync() => server = await StubHost.StartAsync();
-
-    public async Task DisposeAsync()
-    {
-        await server.DisposeAsync();
-        if (Directory.Exists(root)) Directory.Delete(root, true);
     }
 
     private AccountSession Open(string smbios = "4C4C4544-0037-3010-8052-B4C04F4E3732") =>

@@ -6,20 +6,9 @@ using DorreRio.App.Services;
 
 namespace DorreRio.App.Tests;
 
-public sealed class AiHintTests : IAsyncLifetime
+public sealed class AiHintTests : ServerTest
 {
     private const string Key = "k0123456789abcdefghijklmnopqrstu";
-    private readonly string root = Path.Combine(Path.GetTempPath(), "dorrerio-tests", Guid.NewGuid().ToString("N"));
-    private StubHost server = null!;
-
-    public async Task InitializeAsync() => server = await StubHost.StartAsync();
-
-    public async Task DisposeAsync()
-    {
-        await server.DisposeAsync();
-        if (Directory.Exists(root)) Directory.Delete(root, true);
-    }
-
     /// <summary>The test's SVIP runtime, whose key manager holds the given key.</summary>
     private async Task<AlphaRuntime> Runtime(string? key)
     {

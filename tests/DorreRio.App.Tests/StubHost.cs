@@ -25,3 +25,18 @@ public sealed class StubHost : IAsyncDisposable
 
     public async ValueTask DisposeAsync() => await app.DisposeAsync();
 }
+
+/// <summary>A test with its own data root and a stand-in server, both gone when it ends.</summary>
+public abstract class ServerTest : IAsyncLifetime
+{
+    protected readonly string root = Path.Combine(Path.GetTempPath(), "dorrerio-tests", Guid.NewGuid().ToString("N"));
+    protected StubHost server = null!;
+
+    public async Task InitializeAsync() => server = await StubHost.StartAsync();
+
+    public async Task DisposeAsync()
+    {
+        await server.DisposeAsync();
+        if (Directory.Exists(root)) Directory.Delete(root, true);
+    }
+}
