@@ -67,8 +67,10 @@ public sealed class AccountSessionTests : ServerTest
         var expiry = MembershipDisplay.ParseExpiry(session.Current!.VipExpiry)!.Value;
         Assert.InRange(expiry, DateTime.Now.AddDays(29.9), DateTime.Now.AddDays(30.1));
         Assert.Null(session.Current.MembershipExpiry);
-        var key = await session.GetAlphaKeyAsync(session.Identity.DeviceId, CancellationToken.None);
-        Assert.Equal(session.Current.VipExpiry, key!.Expiration);
+        // The AI key is renewed for the new SVIP, as the shell's key manager asks for it.
+        using var keys = new AlphaKeyManager(root, session.GetAlphaKeyAsync);
+        await keys.CheckAsync(session.Identity.DeviceId, true, true, DateTime.Now);
+        Assert.Equal(DorreRio.App.Support.AlphaSupport.KeyLength, keys.Current.Length);
     }
 
     [Fact]
