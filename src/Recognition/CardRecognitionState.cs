@@ -4,7 +4,8 @@
  * round's start are dropped (FlipCardResolver), and cards that don't fit the learned card size are
  * dropped (CardSizeCalibration, whose size settings go to the recognizer). A seat's play that is
  * still on screen, read the same or better, counts once (AndroidParsingStages.Relations and
- * NeedNew); a play counts again only after its area was empty for two frames. The cards left are
+ * NeedNew), and a one-frame misreading gives way to the reading that repeats it
+ * (ShouldRemovePrevious); a play counts again only after its area was empty for two frames. The cards left are
  * the deck less the round's fullest hand and the other seats' plays (Parsing3), and each seat's
  * cards left come from OutValue. A hand that grows by three or more cards after plays were counted
  * starts a new round. Process returns null when nothing the bar shows has changed.
@@ -127,6 +128,13 @@ public sealed class CardRecognitionState
                     store.Jishu = last.Jishu;
                     person.Stores[^1] = store;
                 }
+                continue;
+            }
+            // A reading seen only once that the new one largely repeats was a misreading of it.
+            if (last is not null && !reappeared && AndroidParsingStages.ShouldRemovePrevious(last, store))
+            {
+                store.Jishu = last.Jishu;
+                person.Stores[^1] = store;
                 continue;
             }
             store.Jishu = ++order;
