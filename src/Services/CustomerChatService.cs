@@ -34,7 +34,7 @@ public sealed class CustomerChatService : IDisposable
             await accounts.GetChatIdentityAsync(token).ConfigureAwait(false)
             ?? throw new InvalidOperationException("账号信息尚未就绪，请稍后重新打开客服。"));
         coordinator = new ChatRefreshCoordinator(repository, owner.Dispatcher);
-        coordinator.Synchronized += result => ShowUnread(result.Snapshot);
+        // Every change the repository makes, a sync's included, is published, so the badge follows it alone.
         repository.Changed += snapshot => owner.Dispatcher.BeginInvoke(() => ShowUnread(snapshot));
         shell.ContactRequested += Open;
         shell.PropertyChanged += OnShellChanged;
