@@ -7,8 +7,8 @@
  * NeedNew), and a one-frame misreading gives way to the reading that repeats it
  * (ShouldRemovePrevious); a play counts again only after its area was empty for two frames. The cards left are
  * the deck less the round's fullest hand and the other seats' plays (Parsing3), and each seat's
- * cards left come from OutValue. A hand that grows by three or more cards after plays were counted
- * starts a new round. Process returns null when nothing the bar shows has changed.
+ * cards left come from OutValue. A hand that grows by three or more cards over the last hand read,
+ * after plays were counted, starts a new round. Process returns null when nothing the bar shows has changed.
  */
 using DorreRio.App.AI;
 using DorreRio.App.Models;
@@ -27,7 +27,6 @@ public sealed class CardRecognitionState
     private readonly Dictionary<CardBarSeat, AndroidPersonAreaState> persons;
     private int width;
     private int height;
-    private bool configurationPending;
     private int round;
     private int order;
     private CardBarSeat? first;
@@ -56,8 +55,12 @@ public sealed class CardRecognitionState
 
     /// <summary>Pushes one setting to the recognizer, such as the card size limits.</summary>
     public event Action<string, string>? RecognizerUpdate;
-    /// <summary>Pushes the platform's reading settings to the recognizer after a resize.</summary>
-    public event Action<IReadOnlyDictionary<string, string>>? RecognizerConfiguration;
+    /// <summary>Sends the platform's reading settings to each recognizer as it subscribes, before it reads a frame.</summary>
+    public event Action<IReadOnlyDictionary<string, string>>? RecognizerConfiguration
+    {
+        add => value?.Invoke(Configuration());
+        remove { }
+    }
 
     /// <summary>The seats' plays of the latest frame, in frame coordinates.</summary>
     public IReadOnlyDictionary<CardBarSeat, RecognizedGroup> LastInputPlays { get; private set; } = new Dictionary<CardBarSeat, RecognizedGroup>();
@@ -70,30 +73,27 @@ public sealed class CardRecognitionState
 
     /// <summary>
     /// The engine's image size changed: the learned card size no longer holds, and the platform's
-    /// settings go to the new recognizer with the next frame.
+    /// settings go to the new recognizer when it subscribes.
     /// </summary>
     public void A(int engineWidth, int engineHeight)
     {
         width = engineWidth;
         height = engineHeight;
         calibration.Reset();
-        configurationPending = true;
     }
 
     public CardBarSnapshot? Process(RecognitionFrame frame)
     {
-        if (configurationPending)
-        {
-            configurationPending = false;
-            RecognizerConfiguration?.Invoke(Configuration());
-        }
         var assembled = AndroidParsingStages.Parsing1(assembler, frame);
         var hand = assembled.Hand;
         if (!calibration.HasMeasurement) calibration.Calibrate(hand.Cards, [.. assembled.Plays.Values.SelectMany(group => group.Cards)]);
         foreach (var (key, value) in calibration.TakeSettings()) RecognizerUpdate?.Invoke(key, value);
 
-        if (order > 0 && hand.Cards.Count >= lastHandCount + 3) NewRound();
-        lastHandCount = hand.Cards.Count;
+        if (hand.Cards.Count > 0)
+        {
+            if (order > 0 && hand.Cards.Count >= lastHandCount + 3) NewRound();
+            lastHandCount = hand.Cards.Count;
+        }
         if (hand.Cards.Count > roundHand.Cards.Count) roundHand = hand;
 
         var plays = assembled.Plays.ToDictionary(pair => pair.Key,

@@ -63,6 +63,23 @@ public class CardTrackingTests
         Assert.Equal(4, snapshots.Length);
     }
 
+    [Fact]
+    public async Task AJokerPlayedInTheVeryFirstFrameIsCounted()
+    {
+        var joker = CardImages.Blank(Width, Height);
+        CardImages.Draw(joker, Width, "wj", 150, 120);
+        var published = new ConcurrentQueue<CardBarSnapshot>();
+        using var pipeline = new RecognitionPipeline(new RecognitionRules(new GameSelection(), []), published.Enqueue, _ => { });
+
+        pipeline.Activate();
+        await pipeline.StartAsync(new FrameSequence([joker, Frame()]), CancellationToken.None);
+        for (var wait = 0; wait < 30 && published.Count < 2; wait++) await Task.Delay(100);
+
+        var first = published.ElementAt(1);
+        Assert.Equal(0, first.Counts["小王"]);
+        Assert.Equal(["小王"], Seat(first, CardBarSeat.Upper).Plays!.Single().Cards);
+    }
+
     private static RecognitionFrame Glyphs(params (string Rank, string Suit, int Left, int Top)[] cards) =>
         new(Width, Height, 0, false, [.. cards.SelectMany(card => new[] { (card.Rank, card.Top), (card.Suit, card.Top + 46) }
             .Select(glyph => (IReadOnlyList<RecognitionCandidate>)[new(glyph.Item1, glyph.Item1, ImageRect.Xywh(card.Left, glyph.Item2, 40, 40), 0, 0, 0, true, 0, 0)]))]);
@@ -88,6 +105,24 @@ public class CardTrackingTests
         var redealt = state.Process(Glyphs([.. hand, ("6", "suit_mh", 250, 400), ("8", "suit_mh", 300, 400), ("9", "suit_mh", 350, 400)]))!;
         Assert.Equal((4, 3, 3), (redealt.Counts["7"], redealt.Counts["6"], redealt.Counts["3"]));
         Assert.All(redealt.Players, player => Assert.Empty(player.Plays!));
+    }
+
+    [Fact]
+    public void OneFrameWithoutAHandKeepsTheRound()
+    {
+        (string, string, int, int)[] hand = [("3", "suit_bt", 100, 400), ("4", "suit_bt", 150, 400), ("5", "suit_rt", 200, 400)];
+        var state = new CardRecognitionState(new RecognitionRules(new GameSelection(), []));
+        state.A(Width, Height);
+
+        state.Process(Glyphs(hand));
+        state.Process(Glyphs([.. hand, ("7", "suit_bt", 150, 120), ("7", "suit_rt", 200, 120)]));
+        state.Process(Glyphs(hand));
+        state.Process(Glyphs());
+        state.Process(Glyphs(hand));
+
+        var kept = state.Refresh();
+        Assert.Equal(2, kept.Counts["7"]);
+        Assert.Equal([["7", "7"]], Seat(kept, CardBarSeat.Upper).Plays!.Select(play => play.Cards));
     }
 
     private static CardBarPlayerSnapshot Seat(CardBarSnapshot snapshot, CardBarSeat seat) => snapshot.Players.Single(p => p.Seat == seat);
