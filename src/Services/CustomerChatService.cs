@@ -54,6 +54,8 @@ public sealed class CustomerChatService : IDisposable
     private void OnShellChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName is nameof(ShellViewModel.User)) Route();
+        // Until the account refresh ends, a saved account has no access token, so the chat syncs again then.
+        else if (e.PropertyName is nameof(ShellViewModel.IsRefreshing) && !shell.IsRefreshing) coordinator.RequestRefresh();
     }
 
     /// <summary>The chat runs between the signed-in IdCode and the channel's agent, when both are known.</summary>

@@ -116,7 +116,7 @@ public sealed class CustomerChatWindowViewModel : ObservableObject
         try
         {
             await repository.SendAsync(owner, peer, "text", CustomerChatContent.Encode(text), null, CancellationToken.None,
-                () => Application.Current?.Dispatcher.Invoke(() => { draft = ""; Raise(nameof(Draft)); Raise(nameof(CanSend)); }));
+                () => Application.Current?.Dispatcher.Invoke(() => { draft = ""; Raise(nameof(Draft)); Raise(nameof(CanSend)); SendCommand.Refresh(); }));
             coordinator.ActivityChanged(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
