@@ -469,6 +469,7 @@ public sealed class ShellViewModel : ObservableObject, IDisposable
     /// </summary>
     public void Back()
     {
+        if (!IsReady) return;
         if (Dialog is not null) { Dialog = null; return; }
         if (!Save()) return;
         Page = history.Count > 0 ? history.Pop() : Home;

@@ -77,7 +77,7 @@ public sealed class CustomAreaWindow : Window {
  void New() {
   // The number comes from the list size, so with two configs the new one is "区域 3", and names can
   // repeat after deletions.
-  current = new CustomAreaConfig { Name = "区域 " + (configs.Count + 1), PlayerCount = selection.Players }; configs.Add(current); Defaults(); RefreshChoices(); choices.SelectedItem = current;
+  var created = current = new CustomAreaConfig { Name = "区域 " + (configs.Count + 1), PlayerCount = selection.Players }; configs.Add(created); Defaults(); RefreshChoices(); choices.SelectedItem = created;
  }
  void Defaults() { if (current is null) return; var defaults = PlatformRecognitionConfig.Default(current.PlayerCount, false); current.Top = defaults.Top; current.Left = defaults.Left; current.Right = defaults.Right; current.Bottom = defaults.Bottom; }
  /// <summary>
