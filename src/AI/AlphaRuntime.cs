@@ -6,11 +6,11 @@ using DorreRio.App.Services;
 
 namespace DorreRio.App.AI;
 
-public sealed class AlphaRuntime(AlphaKeyManager keys, Func<bool> hasActiveSvip, Func<Task>? ensureKey = null)
+public sealed class AlphaRuntime(AlphaKeyManager keys, Func<bool> hasActiveSvip, Func<Task>? refreshMembership = null)
 {
     public AlphaKeyManager Keys { get; } = keys;
     public Func<bool> HasActiveSvip { get; } = hasActiveSvip;
-    public Func<Task>? EnsureKey { get; } = ensureKey;
+    public Func<Task>? EnsureKey { get; } = refreshMembership;
     public Func<IAlphaAiClient>? ClientFactory { get; init; }
 }
 

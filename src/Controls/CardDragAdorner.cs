@@ -1,6 +1,6 @@
 /*
  * The card that follows the pointer while the poker order is dragged, and the blue line that shows
- * where it will land. IsDragging marks the source card so its style can dim it while it is away.
+ * where it will land. IsDragging dims the source card while it is away.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -14,7 +14,6 @@ public sealed class CardDragAdorner : Adorner, IDisposable
     public static readonly DependencyProperty IsDraggingProperty = DependencyProperty.RegisterAttached("IsDragging", typeof(bool),
         typeof(CardDragAdorner), new PropertyMetadata(false, (value, e) => { if (value is UIElement element) element.Opacity = (bool)e.NewValue ? .35 : 1; }));
 
-    public static bool GetIsDragging(DependencyObject value) => (bool)value.GetValue(IsDraggingProperty);
     public static void SetIsDragging(DependencyObject value, bool dragging) => value.SetValue(IsDraggingProperty, dragging);
 
     private static readonly Brush Line = new SolidColorBrush(Color.FromRgb(41, 141, 255));

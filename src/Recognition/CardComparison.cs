@@ -57,7 +57,7 @@ public static class CardComparison
         int rankEqual = Equal(a.Count <= b.Count ? aRank : bRank, a.Count <= b.Count ? bRank : aRank);
         int fullEqual = Equal(a.Count <= b.Count ? aFull : bFull, a.Count <= b.Count ? bFull : aFull);
         // Sizes 1 to 8 have separate rules for equal and unequal counts, size 9 has one rule, and
-        // larger sizes use Many.
+        // larger sizes use Strategy18.
         Func<int, int, int, int, int, int, int, Result> rule = min switch
         {
             1 when a.Count == b.Count => DorreRioCheckStrategies.Strategy01,

@@ -154,7 +154,7 @@ namespace DorreRio.App.Services
                     AiGame = aiGame,
                     AiRuntime = aiGame is null ? null :
                         new AlphaRuntime(shell.AlphaKeys, () => shell.HasActiveSvip,
-                            ensureKey: shell.CheckAlphaKeyAsync),
+                            refreshMembership: shell.CheckAlphaKeyAsync),
                     MembershipContext = shell.Accounts.NativeMembershipContext()
                 };
                 _ = shell.CheckAlphaKeyAsync();

@@ -64,11 +64,6 @@ public partial class HomeView : UserControl
             home.DismissSuggestions();
     }
 
-    private void Suggestion_Click(object sender, MouseButtonEventArgs e)
-    {
-        if (SuggestionList.SelectedItem is PlatformEntry entry) ViewModel?.Apply(entry);
-    }
-
     private void Direction_Changed(object sender, SelectionChangedEventArgs e)
     {
         if (e.RemovedItems.Count > 0) ViewModel?.Changed();
