@@ -46,9 +46,6 @@ public sealed class StubState
 
     public void RegisterCode(string code, int days) => Codes[Normalize(code)] = days;
 
-    /// <summary>A key for the AI service, as the account service would issue it to an SVIP user.</summary>
-    public void RegisterAlphaKey(string key) => AlphaKeys[-AlphaKeys.Count - 1] = key;
-
     /// <summary>The platform list, as JSON; the program's bundled list unless a test sets another.</summary>
     public string PlatformsJson { get; set; } = File.Exists(Path.Combine(AppContext.BaseDirectory, "platforms.json"))
         ? File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "platforms.json")) : "[]";

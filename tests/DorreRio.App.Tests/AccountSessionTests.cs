@@ -5,16 +5,6 @@ namespace DorreRio.App.Tests;
 
 public sealed class AccountSessionTests : ServerTest
 {
-    private sealed class FixedHardware(string smbios, string machineGuid) : IDeviceHardwareReader
-    {
-        public string ReadSmbiosUuid() => smbios;
-        public string ReadMachineGuid() => machineGuid;
-    }
-
-    private AccountSession Open(string smbios = "4C4C4544-0037-3010-8052-B4C04F4E3732") =>
-        new(new AccountStore(root), new DeviceIdentityProvider(new FixedHardware(smbios, "")),
-            new AccountApi(server.Client()), new StatisticsReporter(root, server.Client()));
-
     [Fact]
     public async Task FirstOpenSignsInAndCachesThenTheNextReusesAndRefreshes()
     {
@@ -33,19 +23,32 @@ public sealed class AccountSessionTests : ServerTest
             for (var wait = 0; wait < 50 && server.State.Statistics.IsEmpty; wait++) await Task.Delay(100);
         }
 
+        UserAccount refreshed;
         using (var session = Open())
         {
             var opened = await session.OpenAsync(CancellationToken.None);
             Assert.True(opened.FromCache);
             Assert.Equal(first, session.Current);
+            await Task.Delay(300);
+            var install = Assert.Single(server.State.Statistics);
+            Assert.Equal("Z", install.GetProperty("Tag").GetString());
+            Assert.Equal(first.IdCode, install.GetProperty("Value2").GetString());
+
+            // The same device redeems an SVIP code in another install; the refresh brings it here.
+            server.State.RegisterCode("ab7cdefghijsvip", 30);
+            using var elsewhere = Open(at: Path.Combine(root, "elsewhere"));
+            await elsewhere.OpenAsync(CancellationToken.None);
+            await elsewhere.RedeemAsync("ab7cdefghijsvip", CancellationToken.None);
             Assert.Null(await session.RefreshAsync(CancellationToken.None));
-            Assert.Equal(first.Id, session.Current!.Id);
+            refreshed = session.Current!;
+            Assert.Equal((first.Id, elsewhere.Current!.VipExpiry), (refreshed.Id, refreshed.VipExpiry));
         }
 
-        await Task.Delay(300);
-        var install = Assert.Single(server.State.Statistics);
-        Assert.Equal("Z", install.GetProperty("Tag").GetString());
-        Assert.Equal(first.IdCode, install.GetProperty("Value2").GetString());
+        // With the server down, the saved account still opens, and a refresh keeps it.
+        using var offline = Open(client: new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9/") });
+        Assert.True((await offline.OpenAsync(CancellationToken.None)).FromCache);
+        await Assert.ThrowsAsync<AccountApiException>(() => offline.RefreshAsync(CancellationToken.None));
+        Assert.Equal(refreshed, offline.Current);
     }
 
     [Fact]
@@ -67,10 +70,9 @@ public sealed class AccountSessionTests : ServerTest
         var expiry = MembershipDisplay.ParseExpiry(session.Current!.VipExpiry)!.Value;
         Assert.InRange(expiry, DateTime.Now.AddDays(29.9), DateTime.Now.AddDays(30.1));
         Assert.Null(session.Current.MembershipExpiry);
-        // The AI key is renewed for the new SVIP, as the shell's key manager asks for it.
-        using var keys = new AlphaKeyManager(root, session.GetAlphaKeyAsync);
-        await keys.CheckAsync(session.Identity.DeviceId, true, true, DateTime.Now);
-        Assert.Equal(DorreRio.App.Support.AlphaSupport.KeyLength, keys.Current.Length);
+        // The redemption statistic goes out under the code's channel.
+        for (var wait = 0; wait < 50 && !server.State.Statistics.Any(s => s.GetProperty("Tag").GetString() == "AB"); wait++) await Task.Delay(100);
+        Assert.Contains(server.State.Statistics, s => s.GetProperty("Tag").GetString() == "AB" && s.GetProperty("Value3").GetString() == "ab7cdefghijsvip");
     }
 
     [Fact]

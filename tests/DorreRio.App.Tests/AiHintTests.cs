@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Globalization;
 using DorreRio.App.AI;
 using DorreRio.App.Models;
 using DorreRio.App.Services;
@@ -8,14 +7,23 @@ namespace DorreRio.App.Tests;
 
 public sealed class AiHintTests : ServerTest
 {
-    private const string Key = "k0123456789abcdefghijklmnopqrstu";
-    /// <summary>The test's SVIP runtime, whose key manager holds the given key.</summary>
-    private async Task<AlphaRuntime> Runtime(string? key)
+    /// <summary>
+    /// The card bar's AI runtime for a visitor, who redeems an SVIP code first when svip is set: the
+    /// gate reads the account's VipExpiry, and the key manager renews the key before each request.
+    /// </summary>
+    private async Task<AlphaRuntime> Runtime(bool svip)
     {
-        var expiry = DateTime.Now.AddDays(30).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-        var keys = new AlphaKeyManager(root, (_, _) => Task.FromResult<AlphaApiKey?>(key is null ? null : new(key, expiry)));
-        await keys.CheckAsync("win_" + new string('0', 32), true, true, DateTime.Now);
-        return new AlphaRuntime(keys, () => true) { ClientFactory = () => new AlphaAiClient(() => keys.Current, server.Client()) };
+        var session = Open();
+        await session.OpenAsync(CancellationToken.None);
+        if (svip)
+        {
+            server.State.RegisterCode("ab7cdefghijsvip", 30);
+            await session.RedeemAsync("ab7cdefghijsvip", CancellationToken.None);
+        }
+        var keys = new AlphaKeyManager(root, session.GetAlphaKeyAsync);
+        bool HasActiveSvip() => MembershipDisplay.ParseExpiry(session.Current?.VipExpiry) > DateTime.Now;
+        return new AlphaRuntime(keys, HasActiveSvip, () => keys.CheckAsync(session.Identity!.DeviceId, true, HasActiveSvip(), DateTime.Now))
+            { ClientFactory = () => new AlphaAiClient(() => keys.Current, server.Client()) };
     }
 
     /// <summary>A 斗地主 round where I am the landlord and have played a 3, the lower seat a 4, and the upper seat the given card.</summary>
@@ -33,20 +41,19 @@ public sealed class AiHintTests : ServerTest
         return new CardBarSnapshot(new Dictionary<string, int>(), []) { AiState = state };
     }
 
-    private static async Task<AlphaHint> HintOf(AlphaRuntime runtime, CardBarSnapshot snapshot)
+    private static async Task<CardBarSnapshot> Published(AlphaRuntime runtime, CardBarSnapshot snapshot)
     {
         var published = new ConcurrentQueue<CardBarSnapshot>();
         using var session = new AlphaSession("ddz", runtime, published.Enqueue);
         session.Update(snapshot);
-        for (var wait = 0; wait < 100 && !published.Any(s => s.AiHint is not null); wait++) await Task.Delay(50);
-        return published.Select(s => s.AiHint).OfType<AlphaHint>().Single();
+        for (var wait = 0; wait < 100 && !published.Any(s => s.AiHint is not null || !s.AiEnabled); wait++) await Task.Delay(50);
+        return published.Last();
     }
 
     [Fact]
     public async Task TheServiceAnswersForTheRoundItIsSent()
     {
-        server.State.RegisterAlphaKey(Key);
-        var hint = await HintOf(await Runtime(Key), Round(6));
+        var hint = (await Published(await Runtime(svip: true), Round(6))).AiHint!;
 
         Assert.Equal(AlphaHintKind.Recommendations, hint.Kind);
         Assert.Equal(["7", ""], hint.Recommendations.Select(item => item.Action));
@@ -56,18 +63,18 @@ public sealed class AiHintTests : ServerTest
     [Fact]
     public async Task AHandTheServiceRejectsShowsTheWrongHandStatus()
     {
-        server.State.RegisterAlphaKey(Key);
-        var hint = await HintOf(await Runtime(Key), Round(9));
+        var hint = (await Published(await Runtime(svip: true), Round(9))).AiHint!;
 
         Assert.Equal((AlphaHintKind.Status, "牌型错误"), (hint.Kind, hint.StatusText));
     }
 
     [Fact]
-    public async Task WithoutAKeyTheHintSaysSoAndNothingIsSent()
+    public async Task WithoutSvipNoHintIsShownAndNothingIsSent()
     {
-        var hint = await HintOf(await Runtime(null), Round(6));
+        var published = await Published(await Runtime(svip: false), Round(6));
 
-        Assert.Equal("AI密钥暂不可用", hint.StatusText);
+        Assert.False(published.AiEnabled);
+        Assert.Null(published.AiHint);
         Assert.Equal(0, server.State.AiRequests);
     }
 }

@@ -20,13 +20,22 @@ public sealed class LocalStateTests : IDisposable
         state.Game.Rule = "15张";
         state.Game.AiPreferences["pdk"] = true;
         state.Settings.BarSize = "大";
+        state.Settings.BarAppearance = "深色";
         state.PokerOrder = PokerRules.MoveFirst(state.PokerOrder, 15);
 
         Assert.True(store.Save(state, out var error), error);
-        var loaded = new LocalStore(root).Load();
+        var reloading = new LocalStore(root);
+        var loaded = reloading.Load();
 
-        Assert.Null(store.LoadWarning);
+        Assert.Null(reloading.LoadWarning);
         Assert.Equal(JsonSerializer.Serialize(state), JsonSerializer.Serialize(loaded));
+        // The bar takes the moved order and the chosen brightness; 跟随系统 keeps the bar's last one.
+        var dark = CardBarDisplaySettings.Capture(loaded);
+        Assert.Equal(("2王AKQJ109876543", false), (PokerRules.Summary(dark.PokerOrder), dark.IsLight));
+        loaded.Settings.BarAppearance = "跟随系统";
+        Assert.False(CardBarDisplaySettings.Capture(loaded, dark).IsLight);
+        loaded.Settings.BarAppearance = "浅色";
+        Assert.True(CardBarDisplaySettings.Capture(loaded, dark).IsLight);
     }
 
     [Fact]

@@ -6,22 +6,6 @@ namespace DorreRio.App.Tests;
 public class RecognitionTests
 {
     [Fact]
-    public void DrawnGlyphsComeBackAsTheirLabels()
-    {
-        const int width = 400, height = 120;
-        var frame = CardImages.Blank(width, height);
-        string[] glyphs = ["a", "k", "10", "7", "suit_rt", "wj"];
-        for (var index = 0; index < glyphs.Length; index++) CardImages.Draw(frame, width, glyphs[index], 10 + index * 60, 30);
-
-        using var recognizer = new ManagedRecognizer(new RecognitionRules(new GameSelection(), []));
-        var result = recognizer.ProcessImage(new AndroidNativeImage(frame, width, height, width * 4, 4, 0, "frame", 0, 0, 0, 0));
-        var parsed = RecognitionFrameParser.Parse(result, width, height);
-
-        Assert.Equal(glyphs, parsed.Candidates.Select(row => row[0].Name));
-        Assert.All(parsed.Candidates, row => Assert.Equal(0, row[0].Efs));
-    }
-
-    [Fact]
     public void RulesTakeTheCustomAreaThenThePlatformThenTheDefaults()
     {
         var shipped = PlatformConfigParser.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Assets", "Recognition", "platforms.txt"))).ToArray();

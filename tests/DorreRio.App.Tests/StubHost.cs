@@ -1,3 +1,4 @@
+using DorreRio.App.Services;
 using DorreRio.Stubs;
 using Microsoft.AspNetCore.Builder;
 
@@ -33,6 +34,17 @@ public abstract class ServerTest : IAsyncLifetime
     protected StubHost server = null!;
 
     public async Task InitializeAsync() => server = await StubHost.StartAsync();
+
+    protected sealed class FixedHardware(string smbios, string machineGuid) : IDeviceHardwareReader
+    {
+        public string ReadSmbiosUuid() => smbios;
+        public string ReadMachineGuid() => machineGuid;
+    }
+
+    /// <summary>The account session as the shell builds it, for one device, on the test's data root and the stand-in unless others are given.</summary>
+    protected AccountSession Open(string smbios = "4C4C4544-0037-3010-8052-B4C04F4E3732", string? at = null, HttpClient? client = null) =>
+        new(new AccountStore(at ?? root), new DeviceIdentityProvider(new FixedHardware(smbios, "")),
+            new AccountApi(client ?? server.Client()), new StatisticsReporter(at ?? root, client ?? server.Client()));
 
     public async Task DisposeAsync()
     {
