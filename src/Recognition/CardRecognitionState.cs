@@ -8,7 +8,8 @@
  * (ShouldRemovePrevious); a play counts again only after its area was empty for two frames. The cards left are
  * the deck less the round's fullest hand and the other seats' plays (Parsing3), and each seat's
  * cards left come from OutValue. A hand that grows by three or more cards over the last hand read,
- * after plays were counted, starts a new round. Process returns null when nothing the bar shows has changed.
+ * after plays were counted, starts a new round. Process returns null when nothing the bar shows
+ * has changed.
  */
 using DorreRio.App.AI;
 using DorreRio.App.Models;
