@@ -44,7 +44,7 @@ public static class RecognitionFrameParser
                         JsonValueKind.True => 1,
                         _ => 0,
                     } : 0;
-                    candidates.Add(new RecognitionCandidate(name, GetString("originalName", item), rect, (int)GetDouble("efs", item), (int)GetDouble("red", item), reliable, GetString("white", item) is "1" or "true", (int)GetDouble("pfrt", item), (int)GetDouble("index", item)));
+                    candidates.Add(new RecognitionCandidate(name, GetString("originalName", item), rect, (int)GetDouble("efs", item), (int)GetDouble("red", item), reliable, GetString("white", item) is "1" or "true" or "True", (int)GetDouble("pfrt", item), (int)GetDouble("index", item)));
                 }
                 // Rows whose candidates were all filtered out are dropped, so row positions may
                 // not match the input.

@@ -161,7 +161,7 @@ sealed class FlipCardResolver
                 || !groups.Where(g => g.Rect.Top > height * 0.12).SelectMany(g => g.Cards).Any(c => _emptyRankCounts.GetValueOrDefault(c.FullKey ?? c.Rank) > 0)
             : canFlip2
                 ? groups.Length != 1 || allCards.Length != 1 || allCards[0].Rank != 3
-                : canFlip1Or2 && (groups.Length == 0 || allCards.Any(c => !_emptyRankCounts.ContainsKey(c.FullKey.GetValueOrDefault()))))
+                : canFlip1Or2 && (groups.Length == 0 || allCards.Any(c => !_emptyRankCounts.ContainsKey(c.FullKey ?? c.Rank))))
         {
             // Reached in states 1 to 3 when play looks to have moved on: with bottom cards, a
             // group below the top 12% of height holding 4 or more cards with a complete one (3

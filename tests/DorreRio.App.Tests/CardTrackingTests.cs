@@ -125,5 +125,19 @@ public class CardTrackingTests
         Assert.Equal([["7", "7"]], Seat(kept, CardBarSeat.Upper).Plays!.Select(play => play.Cards));
     }
 
+    [Fact]
+    public void AFlippedCardWithoutASuitStaysUncountedWhileItShows()
+    {
+        var state = new CardRecognitionState(new RecognitionRules(new GameSelection { Game = "跑得快", Rule = "16张", FlipCards = true }, []));
+        state.A(Width, Height);
+        RecognitionFrame flipped = new(Width, Height, 0, false, [[new("7", "7", ImageRect.Xywh(150, 120, 40, 40), 0, 0, 0, true, 0, 0)]]);
+
+        state.Process(flipped);
+        state.Process(flipped);
+
+        Assert.Empty(Seat(state.Refresh(), CardBarSeat.Upper).Plays!);
+        Assert.Equal(4, state.Refresh().Counts["7"]);
+    }
+
     private static CardBarPlayerSnapshot Seat(CardBarSnapshot snapshot, CardBarSeat seat) => snapshot.Players.Single(p => p.Seat == seat);
 }

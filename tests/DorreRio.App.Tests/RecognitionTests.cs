@@ -22,4 +22,13 @@ public class RecognitionTests
         Assert.Equal(PlatformRecognitionConfig.Default(3, false), new RecognitionRules(game, shipped).Platform);
         Assert.Equal(52, new RecognitionRules(game, shipped).Total);
     }
+
+    [Fact]
+    public void AResultMapReadsAWhiteFlagGivenAsJsonTrue()
+    {
+        var frame = RecognitionFrameParser.Parse(new Dictionary<string, string>
+            { ["cards"] = """[[{"name":"7","x":10,"y":10,"w":20,"h":30,"white":true}]]""" }, 100, 100);
+
+        Assert.True(frame.Candidates.Single().Single().White);
+    }
 }
