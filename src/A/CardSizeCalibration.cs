@@ -174,11 +174,11 @@ internal sealed class CardSizeCalibration
         double num2 = 1000.0;
         // A height jump between neighbouring samples discards all samples, so collection starts
         // over.
-        for (int num3 = 0; num3 <= _sampleCards.Count - 3; num3++)
+        for (int num3 = 0; num3 < _sampleCards.Count; num3++)
         {
             num = Math.Min(num, _sampleCards[num3].NumberRect.Height);
             num2 = Math.Min(num2, _sampleCards[num3].SuitRect.Height);
-            if (Math.Abs(_sampleCards[num3].NumberRect.Height - _sampleCards[num3 + 1].NumberRect.Height) > tolerance)
+            if (num3 + 1 < _sampleCards.Count && Math.Abs(_sampleCards[num3].NumberRect.Height - _sampleCards[num3 + 1].NumberRect.Height) > tolerance)
             {
                 _sampleCards.Clear();
                 return;

@@ -354,9 +354,9 @@ public sealed class ManagedRecognizer : ICardImageRecognizer, IDisposable
                     const int white = 255;
                     b = g = r = white;
                 }
-                // Weights 0.114, 0.587 and 0.299 are applied to bytes 2, 1 and 0 respectively,
-                // then rounded and clamped to 0–255.
-                var v = (byte)Math.Clamp((int)Math.Round(0.114 * r + 0.587 * g + 0.299 * b), 0, 255);
+                // Weights 0.114, 0.587 and 0.299 are applied to bytes 0, 1 and 2 respectively, as
+                // in ProcessImageToBitmap, then rounded and clamped to 0–255.
+                var v = (byte)Math.Clamp((int)Math.Round(0.299 * r + 0.587 * g + 0.114 * b), 0, 255);
                 _gray[dst + x] = v;
                 _blue[dst + x] = r;
                 _green[dst + x] = b;
@@ -598,7 +598,7 @@ public sealed class ManagedRecognizer : ICardImageRecognizer, IDisposable
                     if (x > right) right = x;
                     if (y < top) top = y;
                     if (y > bottom) bottom = y;
-                    foreach (var n in new[] { item - 1, item + 1, item - width, item + width })
+                    foreach (var n in new[] { x > 0 ? item - 1 : -1, x < width - 1 ? item + 1 : -1, item - width, item + width })
                     {
                         if (n < 0 || n >= width * height || mask[n] == 0) continue;
                         mask[n] = 0;
