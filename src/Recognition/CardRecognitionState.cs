@@ -23,7 +23,7 @@ public sealed class CardRecognitionState
     private readonly RecognitionRules rules;
     private readonly CardAssembler assembler;
     private readonly FlipCardResolver flips;
-    private readonly global::A.CardSizeCalibration calibration = new();
+    private readonly CardSizeCalibration calibration = new();
     private readonly CardBarSeat[] seats;
     private readonly Dictionary<CardBarSeat, AndroidPersonAreaState> persons;
     private int width;

@@ -10,9 +10,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using DorreRio.App.Recognition;
 
-namespace A;
+namespace DorreRio.App.Recognition;
 
 internal sealed class CardSizeCalibration
 {
@@ -226,7 +225,7 @@ internal sealed class CardSizeCalibration
         }
         // The key lists how many cards share each rank, largest count first. For example, ranks
         // 5,5,9 give "21".
-        if (c.A.Contains(string.Concat(from i in h
+        if (CardCombinations.CountPatterns.Contains(string.Concat(from i in h
             group i by i.Rank into i
             select i.Count() into i
             orderby i descending
@@ -246,8 +245,8 @@ internal sealed class CardSizeCalibration
             }
             return true;
         }
-        // Otherwise the sorted ranks joined with commas, such as "3,4,5", must appear in c.a.
-        return c.a.Contains(string.Join(',', h.Select((RecognizedCard i) => i.Rank).Order()));
+        // Otherwise the sorted ranks joined with commas, such as "3,4,5", must appear in CardCombinations.RankSequences.
+        return CardCombinations.RankSequences.Contains(string.Join(',', h.Select((RecognizedCard i) => i.Rank).Order()));
     }
 
     private static string Format(double h)

@@ -1,19 +1,20 @@
 /*
- * The card combinations CardSizeCalibration accepts as one play. A holds the count patterns (how
- * many cards share each rank, largest first): triples with or without singles or pairs, bombs,
- * four with two, consecutive pairs and airplanes. a holds the sorted rank lists that are plays
- * without repeated ranks: straights of five or more from 3 to A, and 5-10-K.
+ * The card combinations CardSizeCalibration accepts as one play. CountPatterns holds the count
+ * patterns (how many cards share each rank, largest first): triples with or without singles or
+ * pairs, bombs, four with two, consecutive pairs and airplanes. RankSequences holds the sorted
+ * rank lists that are plays without repeated ranks: straights of five or more from 3 to A, and
+ * 5-10-K.
  */
 using System.Collections.Generic;
 using System.Linq;
 
-namespace A;
+namespace DorreRio.App.Recognition;
 
-internal static class c
+internal static class CardCombinations
 {
-    internal static readonly HashSet<string> A = Patterns().ToHashSet();
+    internal static readonly HashSet<string> CountPatterns = Patterns().ToHashSet();
 
-    internal static readonly HashSet<string> a = Enumerable.Range(5, 8)
+    internal static readonly HashSet<string> RankSequences = Enumerable.Range(5, 8)
         .SelectMany(length => Enumerable.Range(3, 14 - 3 - length + 2).Select(start => string.Join(',', Enumerable.Range(start, length))))
         .Append("5,10,13").ToHashSet();
 
