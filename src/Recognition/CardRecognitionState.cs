@@ -76,7 +76,7 @@ public sealed class CardRecognitionState
     /// The engine's image size changed: the learned card size no longer holds, and the platform's
     /// settings go to the new recognizer when it subscribes.
     /// </summary>
-    public void A(int engineWidth, int engineHeight)
+    public void Resize(int engineWidth, int engineHeight)
     {
         width = engineWidth;
         height = engineHeight;

@@ -266,7 +266,7 @@ public sealed class RecognitionPipeline : IRecognitionPipeline, IDisposable
                                     recognition?.Dispose(); recognition = null;
                                     inputSize = (frame.Width, frame.Height);
                                     commandedState ??= new CardRecognitionState(rules);
-                                    commandedState.A(engineWidth, engineHeight);
+                                    commandedState.Resize(engineWidth, engineHeight);
                                     if (firstEngine) PublishRecognized(commandedState.InitialSnapshot());
                                 }
                                 // Setup order: context, Init with the model path, fixed setters,

@@ -90,7 +90,7 @@ public class CardTrackingTests
         (string, string, int, int)[] hand = [("3", "suit_bt", 100, 400), ("4", "suit_bt", 150, 400), ("5", "suit_rt", 200, 400)];
         (string, string, int, int)[] upper = [("7", "suit_bt", 150, 120), ("7", "suit_rt", 200, 120)];
         var state = new CardRecognitionState(new RecognitionRules(new GameSelection(), []));
-        state.A(Width, Height);
+        state.Resize(Width, Height);
 
         var dealt = state.Process(Glyphs(hand))!;
         Assert.Equal((3, 3, 3, 4), (dealt.Counts["3"], dealt.Counts["4"], dealt.Counts["5"], dealt.Counts["7"]));
@@ -112,7 +112,7 @@ public class CardTrackingTests
     {
         (string, string, int, int)[] hand = [("3", "suit_bt", 100, 400), ("4", "suit_bt", 150, 400), ("5", "suit_rt", 200, 400)];
         var state = new CardRecognitionState(new RecognitionRules(new GameSelection(), []));
-        state.A(Width, Height);
+        state.Resize(Width, Height);
 
         state.Process(Glyphs(hand));
         state.Process(Glyphs([.. hand, ("7", "suit_bt", 150, 120), ("7", "suit_rt", 200, 120)]));
@@ -129,7 +129,7 @@ public class CardTrackingTests
     public void AFlippedCardWithoutASuitStaysUncountedWhileItShows()
     {
         var state = new CardRecognitionState(new RecognitionRules(new GameSelection { Game = "跑得快", Rule = "16张", FlipCards = true }, []));
-        state.A(Width, Height);
+        state.Resize(Width, Height);
         RecognitionFrame flipped = new(Width, Height, 0, false, [[new("7", "7", ImageRect.Xywh(150, 120, 40, 40), 0, 0, 0, true, 0, 0)]]);
 
         state.Process(flipped);
