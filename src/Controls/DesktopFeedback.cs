@@ -195,7 +195,7 @@ public static partial class DesktopFeedback
             IsHitTestVisible = false;
             // A RippleButton gets a circle the size of its center disc. Other controls get a
             // rounded rectangle inset by one unit, outlined when they are a drop target.
-            if (control is RippleButton) context.DrawEllipse(fill, null, new Point(ActualWidth / 2, ActualHeight / 2), 35, 35);
+            if (control is RippleButton) context.DrawEllipse(fill, null, new Point(ActualWidth / 2, ActualHeight / 2), RippleButton.CenterRadius, RippleButton.CenterRadius);
             else context.DrawRoundedRectangle(fill, GetDropTarget(control) ? new Pen(Brushes.DodgerBlue, 2) : null, new Rect(1, 1, Math.Max(0, ActualWidth - 2), Math.Max(0, ActualHeight - 2)), 7, 7);
         }
     }

@@ -391,7 +391,7 @@ public sealed class ManagedRecognizer : ICardImageRecognizer, IDisposable
             .OrderBy(x => x[0].Rect.Top)
             .ThenBy(x => x[0].Rect.Left)
             .ToArray();
-        return new RecognitionFrame(width, height, ++_frameId, false, ranked, 0, false, "frame");
+        return new RecognitionFrame(width, height, ++_frameId, false, ranked, 0, false, AndroidNativeContract.DefaultUid);
     }
 
     /// <summary>
@@ -641,13 +641,14 @@ public sealed class ManagedRecognizer : ICardImageRecognizer, IDisposable
     /// </summary>
     private byte[] CropMask(int left, int top, int w, int h, int stride)
     {
-        var output = new byte[20 * 20];
-        for (var y = 0; y < 20; y++)
-        for (var x = 0; x < 20; x++)
+        const int size = AndroidNativeContract.NativeTemplateGridSize;
+        var output = new byte[AndroidNativeContract.NativeTemplateBitCount];
+        for (var y = 0; y < size; y++)
+        for (var x = 0; x < size; x++)
         {
-            var sx = left + Math.Clamp((int)((x + .5) * w / 20.0), 0, w - 1);
-            var sy = top + Math.Clamp((int)((y + .5) * h / 20.0), 0, h - 1);
-            output[y * 20 + x] = (byte)(_gray[sy * stride + sx] < 128 ? 1 : 0);
+            var sx = left + Math.Clamp((int)((x + .5) * w / size), 0, w - 1);
+            var sy = top + Math.Clamp((int)((y + .5) * h / size), 0, h - 1);
+            output[y * size + x] = (byte)(_gray[sy * stride + sx] < 128 ? 1 : 0);
         }
         return output;
     }
@@ -658,7 +659,7 @@ public sealed class ManagedRecognizer : ICardImageRecognizer, IDisposable
     private static int Mismatch(byte[] a, byte[] b)
     {
         var score = 0;
-        for (var i = 0; i < 400; i++) if (a[i] != b[i]) score++;
+        for (var i = 0; i < AndroidNativeContract.NativeTemplateBitCount; i++) if (a[i] != b[i]) score++;
         return score;
     }
 
@@ -717,7 +718,7 @@ public sealed class ManagedRecognizer : ICardImageRecognizer, IDisposable
                 {
                     if (row.ValueKind != JsonValueKind.Array) continue;
                     var values = row.EnumerateArray().Select(x => x.GetInt32()).ToArray();
-                    var cells = new byte[20 * 20];
+                    var cells = new byte[AndroidNativeContract.NativeTemplateBitCount];
                     var index = 0;
                     foreach (var value in values)
                     {
@@ -747,7 +748,7 @@ public sealed class ManagedRecognizer : ICardImageRecognizer, IDisposable
     /// </summary>
     private static double Aspect(byte[] cells)
     {
-        const int size = 20;
+        const int size = AndroidNativeContract.NativeTemplateGridSize;
         int minX = size, maxX = 0, minY = size, maxY = 0;
         for (var y = 0; y < size; y++)
         for (var x = 0; x < size; x++)

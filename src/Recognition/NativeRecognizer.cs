@@ -177,11 +177,11 @@ public sealed class NativeRecognizer : ICardImageRecognizer, IFrameSkipState
         // The repacked buffer has no padding: row stride is width * 4 and pixel stride is 4.
         // Orientation and the bar offsets are zero, and uid is fixed.
         var map = ProcessImage(new AndroidNativeImage(rgba, width, height, width * 4, 4, 0,
-            "frame", 0, 0, 0, 0));
+            AndroidNativeContract.DefaultUid, 0, 0, 0, 0));
         // A skipped frame gives an empty frame of the same size instead of null.
         return map is not null
             ? RecognitionFrameParser.Parse(map, width, height)
-            : new RecognitionFrame(width, height, 0, false, Array.Empty<IReadOnlyList<RecognitionCandidate>>(), 0, false, "frame");
+            : new RecognitionFrame(width, height, 0, false, Array.Empty<IReadOnlyList<RecognitionCandidate>>(), 0, false, AndroidNativeContract.DefaultUid);
     }
 
     public AndroidNativeBitmap? ProcessImageToBitmap(AndroidNativeImage image, int thresholdGray = -1)

@@ -54,7 +54,7 @@ public static class RecognitionFrameParser
         // Sequence is the timestamp rounded to a long, so t of 12.6 gives 13; w and h fall back to
         // the caller's size when missing or not integers.
         var timestamp = Number("t", 0d, map);
-        return new RecognitionFrame(Number("w", width, map), Number("h", height, map), (long)Math.Round(timestamp), Flag("isBlack", map), rows, timestamp, Flag("ro", map), map.TryGetValue("uid", out var uid) ? uid : "frame");
+        return new RecognitionFrame(Number("w", width, map), Number("h", height, map), (long)Math.Round(timestamp), Flag("isBlack", map), rows, timestamp, Flag("ro", map), map.TryGetValue("uid", out var uid) ? uid : AndroidNativeContract.DefaultUid);
     }
 
     private static int Number(string key, int fallback, IReadOnlyDictionary<string, string> map)

@@ -278,7 +278,7 @@ public sealed class RecognitionPipeline : IRecognitionPipeline, IDisposable
                                     var modelPath = recognition is ManagedRecognizer ? ManagedRecognizer.TemplatePath : Constants.Path;
                                     recognition.SetContext(null);
                                     recognition.Init(modelPath);
-                                    recognition.SetMaxH("200+200"); recognition.SetMinH("0"); recognition.SetShouPaiMaxY("0"); recognition.SetGameEnd("1"); recognition.SetGuandanCheck("0"); recognition.SetMakerCheckBlack("0");
+                                    recognition.SetMaxH(AndroidNativeContract.DefaultMaxH); recognition.SetMinH(AndroidNativeContract.DefaultMinH); recognition.SetShouPaiMaxY(AndroidNativeContract.DefaultShouPaiMaxY); recognition.SetGameEnd(AndroidNativeContract.DefaultGameEnd); recognition.SetGuandanCheck(AndroidNativeContract.DefaultGuandanCheck); recognition.SetMakerCheckBlack(AndroidNativeContract.DefaultMakerCheckBlack);
                                     recognition.Config(rules.ManagedConfiguration(modelPath));
                                     commandedState!.RecognizerUpdate += recognition.Set;
                                     commandedState.RecognizerConfiguration += recognition.Config;
@@ -294,13 +294,13 @@ public sealed class RecognitionPipeline : IRecognitionPipeline, IDisposable
                                     BgraFrame(frame, rgba);
                                     // The converted image is tightly packed, so its stride is
                                     // width×4 whatever the capture stride was.
-                                    result = recognition.ProcessImage(new AndroidNativeImage(rgba, frame.Width, frame.Height, frame.Width * 4, 4, imageRotation, "frame", 0, 0, 0, 0));
+                                    result = recognition.ProcessImage(new AndroidNativeImage(rgba, frame.Width, frame.Height, frame.Width * 4, 4, imageRotation, AndroidNativeContract.DefaultUid, 0, 0, 0, 0));
                                 } finally { ArrayPool<byte>.Shared.Return(rgba, true); }
                                 if (recognition is IFrameSkipState alpha && alpha.FrameSkipped) continue;
                                 // A null result becomes an empty frame with the engine size, so
                                 // the state still receives an update.
                                 var parsed = result is null
-                                    ? new RecognitionFrame(engineWidth, engineHeight, 0, false, Array.Empty<IReadOnlyList<RecognitionCandidate>>(), 0, false, "frame")
+                                    ? new RecognitionFrame(engineWidth, engineHeight, 0, false, Array.Empty<IReadOnlyList<RecognitionCandidate>>(), 0, false, AndroidNativeContract.DefaultUid)
                                     : RecognitionFrameParser.Parse(result, engineWidth, engineHeight);
                                 if (cancellation.IsCancellationRequested) break;
                                 // A size mismatch throws here, and, like any error after decoding
