@@ -82,7 +82,7 @@ public static class AlphaDecisions
         var actions = AlphaSupport.Merge(me.Plays, lower, upper);
         // The first merged action that played cards. Its Tag later picks the position and the
         // card-count rotation.
-        var last = actions.FirstOrDefault(item => item.Store?.Cards.Count > 0) ?? null;
+        var last = actions.FirstOrDefault(item => item.Store?.Cards.Count > 0);
         if (last is null) return empty;
         // Cards played per Tag. For example, plays of 5 and 3 cards under tag 1 give 8.
         var wins = actions.GroupBy(item => item.Tag)

@@ -26,9 +26,9 @@ sealed class FlipCardResolver
     /// </summary>
     private readonly Dictionary<int, int> _emptyRankCounts;
 
-    public FlipCardResolver(RecognitionRules r)
+    public FlipCardResolver(RecognitionRules rules)
     {
-        _rules = r;
+        _rules = rules;
         _emptyRankCounts = new Dictionary<int, int>();
         LastLandlordCards = [];
     }
