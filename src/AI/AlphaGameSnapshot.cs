@@ -5,7 +5,6 @@
  * through EmitCycle and EmitCard, using the Code helpers for seat and suit text.
  */
 using System.Globalization;
-using System.Runtime.CompilerServices;
 using System.Text;
 using DorreRio.App.Models;
 using DorreRio.App.Support;

@@ -8,7 +8,6 @@
  * primaryCount. The methods are pure and stateless, so they may be called in any order.
  */
 using System;
-using System.Runtime.CompilerServices;
 
 namespace DorreRio.App.Recognition;
 

@@ -296,7 +296,7 @@ public sealed class RecognitionPipeline : IRecognitionPipeline, IDisposable
                                     // width×4 whatever the capture stride was.
                                     result = recognition.ProcessImage(new AndroidNativeImage(rgba, frame.Width, frame.Height, frame.Width * 4, 4, imageRotation, AndroidNativeContract.DefaultUid, 0, 0, 0, 0));
                                 } finally { ArrayPool<byte>.Shared.Return(rgba, true); }
-                                if (recognition is IFrameSkipState alpha && alpha.FrameSkipped) continue;
+                                if (recognition is IFrameSkipState skipState && skipState.FrameSkipped) continue;
                                 // A null result becomes an empty frame with the engine size, so
                                 // the state still receives an update.
                                 var parsed = result is null
