@@ -175,38 +175,38 @@ public static class AndroidParsingStages
         if (isShowCards)
             return newStore.OnlyCount >= oldStore.OnlyCount;
 
-        var number1 = oldStore.OnlyCount;
-        var number2 = newStore.OnlyCount;
+        var oldCount = oldStore.OnlyCount;
+        var newCount = newStore.OnlyCount;
         // When both full-key sets are non-empty and hold only keys above 15, the countable count
         // decides, and a tie goes to the reading seen more often in ChuPaiDouble.
         if (oldStore.All.Count > 0 && newStore.All.Count > 0 &&
             oldStore.All.Keys.All(key => key > 15) &&
             newStore.All.Keys.All(key => key > 15))
         {
-            if (number2 != number1)
-                return number2 > number1;
+            if (newCount != oldCount)
+                return newCount > oldCount;
             return person.ChuPaiDouble.GetValueOrDefault(newStore.OccurrenceKey) >=
                    person.ChuPaiDouble.GetValueOrDefault(oldStore.OccurrenceKey);
         }
 
         // One countable card fewer is still accepted when the old reading was seen just once and
         // the new one more than once.
-        if (number1 - number2 == 1 &&
+        if (oldCount - newCount == 1 &&
             person.ChuPaiDouble.GetValueOrDefault(oldStore.OccurrenceKey) == 1 &&
             person.ChuPaiDouble.GetValueOrDefault(newStore.OccurrenceKey) > 1)
             return true;
 
-        if (number2 != number1)
-            return number2 > number1;
+        if (newCount != oldCount)
+            return newCount > oldCount;
 
         // Equal countable counts fall back to how many full-key cards have keys above 15, and then
         // to occurrence.
-        var sum1 = oldStore.All.Where(kv => kv.Key > 15).Sum(kv => kv.Value);
-        var sum2 = newStore.All.Where(kv => kv.Key > 15).Sum(kv => kv.Value);
-        if (sum2 == sum1)
+        var oldHighKeys = oldStore.All.Where(kv => kv.Key > 15).Sum(kv => kv.Value);
+        var newHighKeys = newStore.All.Where(kv => kv.Key > 15).Sum(kv => kv.Value);
+        if (newHighKeys == oldHighKeys)
             return person.ChuPaiDouble.GetValueOrDefault(newStore.OccurrenceKey) >=
                    person.ChuPaiDouble.GetValueOrDefault(oldStore.OccurrenceKey);
-        return sum2 > sum1;
+        return newHighKeys > oldHighKeys;
     }
 
     /// <summary>
@@ -223,8 +223,8 @@ public static class AndroidParsingStages
         // Two matches are needed once both have more than four full-key cards, and one otherwise.
         if (same < (min > 4 ? 2 : 1))
             return false;
-        var min2 = Math.Min(previous.OnlyCount, current.OnlyCount);
-        return CardComparison.Equal(previous.Only, current.Only) >= Math.Max(1, min2 - 2);
+        var minOnly = Math.Min(previous.OnlyCount, current.OnlyCount);
+        return CardComparison.Equal(previous.Only, current.Only) >= Math.Max(1, minOnly - 2);
     }
 
     public static CardComparison.Result Relations(

@@ -33,8 +33,8 @@ public sealed class RecognitionPipeline : IRecognitionPipeline, IDisposable
     internal static CardBarPreview? Preview(ReadOnlySpan<byte> pixels, int width, int height, int rotation, CardBarSeat seat, ImageRect rect, int stride = 0)
     {
         if (stride == 0) stride = width * 4;
-        int output0 = rotation is 90 or 270 ? height : width, output1 = rotation is 90 or 270 ? width : height;
-        int left = Math.Clamp((int)rect.Left - 4, 0, output0), top = Math.Clamp((int)rect.Top - 4, 0, output1), right = Math.Clamp((int)Math.Ceiling(rect.Right) + 4, left, output0), bottom = Math.Clamp((int)Math.Ceiling(rect.Bottom) + 4, top, output1);
+        int engineWidth = rotation is 90 or 270 ? height : width, engineHeight = rotation is 90 or 270 ? width : height;
+        int left = Math.Clamp((int)rect.Left - 4, 0, engineWidth), top = Math.Clamp((int)rect.Top - 4, 0, engineHeight), right = Math.Clamp((int)Math.Ceiling(rect.Right) + 4, left, engineWidth), bottom = Math.Clamp((int)Math.Ceiling(rect.Bottom) + 4, top, engineHeight);
         if (left >= right || top >= bottom) return null;
         double scale = Math.Min(1, Math.Min(480.0 / (right - left), 100.0 / (bottom - top)));
         int outputWidth = Math.Max(1, (int)((right - left) * scale)), outputHeight = Math.Max(1, (int)((bottom - top) * scale));

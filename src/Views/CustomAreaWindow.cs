@@ -51,17 +51,17 @@ public sealed class CustomAreaWindow : Window {
   // selection.CustomAreas untouched until Save assigns this list back.
   configs = JsonSerializer.Deserialize<List<CustomAreaConfig>>(JsonSerializer.Serialize(selection.CustomAreas))!; originalIds = configs.Select(c => c.Id).ToArray();
   Title = "自定义出牌区域"; Width = 1040; Height = 760; MinWidth = 720; MinHeight = 540; WindowStartupLocation = WindowStartupLocation.CenterOwner; Background = Brushes.White;
-  var root2 = new DockPanel { Margin = new Thickness(12) }; Content = root2;
-  var top = new WrapPanel(); DockPanel.SetDock(top, Dock.Top); root2.Children.Add(top);
+  var layout = new DockPanel { Margin = new Thickness(12) }; Content = layout;
+  var top = new WrapPanel(); DockPanel.SetDock(top, Dock.Top); layout.Children.Add(top);
   top.Children.Add(choices); top.Children.Add(Button("新建", New)); top.Children.Add(Button("删除", Delete));
   top.Children.Add(new TextBlock { Text = "名称", VerticalAlignment = VerticalAlignment.Center }); top.Children.Add(name);
   top.Children.Add(new TextBlock { Text = "人数", VerticalAlignment = VerticalAlignment.Center }); top.Children.Add(players);
   top.Children.Add(Button("选取游戏窗口", async () => await Capture())); top.Children.Add(Button("打开截图", OpenImage)); top.Children.Add(Button("教程", Tutorial));
-  var bottom = new DockPanel(); DockPanel.SetDock(bottom, Dock.Bottom); root2.Children.Add(bottom);
+  var bottom = new DockPanel(); DockPanel.SetDock(bottom, Dock.Bottom); layout.Children.Add(bottom);
   var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right }; DockPanel.SetDock(actions, Dock.Right);
   bottom.Children.Add(actions); bottom.Children.Add(status);
   actions.Children.Add(Button("保存并选用", Save)); actions.Children.Add(Button("取消", Close));
-  var viewbox = new Viewbox { Child = canvas, Stretch = Stretch.Uniform, Margin = new Thickness(4) }; root2.Children.Add(viewbox);
+  var viewbox = new Viewbox { Child = canvas, Stretch = Stretch.Uniform, Margin = new Thickness(4) }; layout.Children.Add(viewbox);
   choices.SelectionChanged += (_, _) => Load(choices.SelectedItem as CustomAreaConfig);
   name.TextChanged += (_, _) => { if (!loading && current is not null) current.Name = name.Text.Trim(); };
   // Changing the player count overwrites all four rectangles with defaults, so any manual
